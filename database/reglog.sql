@@ -1,0 +1,5 @@
+-- REGLOG, the sync database (SQL Server catalog REGLOG, Access REGLOG.MDB).
+CREATE TABLE School (SchoolId INT, OrgId VARCHAR(50), InstallationId INT, InstallationName VARCHAR(100), DBLocation VARCHAR(255), AutoConnect CHAR(1), LastSyncDate DATETIME, ConnectStatus CHAR(1));
+CREATE TABLE FeesSyncSettings (FeesAutoSync CHAR(1), FeesAutoUpload CHAR(1), GenaralFeesUpload CHAR(1), BusFeesUpload CHAR(1), FeesFine CHAR(1), BusFeesFine CHAR(1), SyncTime1 VARCHAR(20), SyncTime2 VARCHAR(20), SyncTime3 VARCHAR(20));
+CREATE TABLE TMPFeesSync (InstallationId INT, AdmissionNo INT, InstallmentId INT, PartialPaymentId INT, AdmissionNoActual VARCHAR(50), Name VARCHAR(100), Standard VARCHAR(50), InstallmentName VARCHAR(50), DueAmount FLOAT, ConcessionAmount FLOAT, Amount FLOAT, ColDate DATETIME, BBPS CHAR(1), BBPSGateway VARCHAR(50));
+CREATE TABLE TMPBusFeesSync (InstallationId INT, AdmissionNo INT, InstallmentId INT, PartialPaymentId INT, AdmissionNoActual VARCHAR(50), Name VARCHAR(100), Standard VARCHAR(50), InstallmentName VARCHAR(50), Amount FLOAT, ColDate DATETIME, BBPS CHAR(1), BBPSGateway VARCHAR(50));
