@@ -107,7 +107,8 @@ def value_bytes(kind, value):
 
 
 def result_set(cursor, rows):
-    names = [d[0] for d in cursor.description]
+    # SQL Server names an unaliased column after the column alone; SQLite may keep its table or add :n
+    names = [re.sub(r"^[\w\"]+\.|:\d+$", "", d[0]) for d in cursor.description]
     types = [column_type([row[i] for row in rows]) for i in range(len(names))]
     out = bytearray(colmetadata(names, types))
     for row in rows:
