@@ -10,7 +10,7 @@ CREATE TABLE unInstallmentMaster (InstallmentId INT, InstallmentName VARCHAR(50)
 CREATE TABLE unFeesSchedule (CourseId INT, AdmissionTypeId INT, FeesId INT, InstallmentId INT, Amount FLOAT, Narration VARCHAR(255));
 CREATE TABLE unStudentFeesSchedule (AdmissionNo INT, FeesId INT, InstallmentId INT, Amount FLOAT, Narration VARCHAR(255));
 CREATE TABLE unStudentFeesAddOrLess (AdmissionNo INT, FeesId INT, InstallmentId INT, Amount FLOAT, Narration VARCHAR(255), FeesConcession CHAR(1));
-CREATE TABLE unFeesCollection (BillNoId INT, BillNoCode INT, BillNo VARCHAR(50), ColDate DATETIME, AdmissionNo INT, Fine FLOAT, Discount FLOAT, BillNoSeries INT, AmtPaid FLOAT, Balance FLOAT, UserId INT, Advance CHAR(1), BouncedCheque CHAR(1), ByCheque CHAR(1), Cancelled CHAR(1), IsBBPS CHAR(1), BBPSGatewayId INT, NetAmount FLOAT, ImportId INT);
+CREATE TABLE unFeesCollection (BillNoId INT, BillNoCode INT, BillNo VARCHAR(50), ColDate DATETIME, AdmissionNo INT, Fine FLOAT, Discount FLOAT, BillNoSeries INT, AmtPaid FLOAT, Balance FLOAT, UserId INT, Advance CHAR(1), BouncedCheque CHAR(1), ByCheque CHAR(1), Cancelled CHAR(1), IsBBPS INT, BBPSGatewayId INT, NetAmount FLOAT, ImportId INT);
 CREATE TABLE unFeesCollectionDet (BillNoId INT, InstallmentId INT, FeesId INT, Amount FLOAT, Narration VARCHAR(255), DueAmt FLOAT, ConcessionAmount FLOAT, ConcessionPer FLOAT, AddConcessionAmt FLOAT);
 CREATE TABLE unFeesBillNo (BillNo VARCHAR(50));
 CREATE TABLE unTempFeesCollection (BillNoId INT, BillNoSeries INT, ByCheque CHAR(1));
@@ -37,7 +37,7 @@ CREATE TABLE unBusMonths (MonthId INT, BusMonthName VARCHAR(20), BusMonthOrder I
 CREATE TABLE unBusSchedule (BusStopId INT, MonthId INT, PassengerTypeId INT, Amount FLOAT);
 CREATE TABLE unStudentBusFeesScHedule (AdmissionNo INT, MonthId INT, Amount FLOAT);
 CREATE TABLE unStudentBusFeesLess (AdmissionNo INT, MonthId INT, Amount FLOAT);
-CREATE TABLE unBusFeesCollection (BillNoId INT, BillNo VARCHAR(50), AdmissionNo INT, ColDate DATETIME, Fine FLOAT, Discount FLOAT, BillNoSeries INT, BusStopId INT, ByCheque CHAR(1), UserId INT, Remarks VARCHAR(255), Cancelled CHAR(1), Advance CHAR(1), BouncedCheque CHAR(1), AmtPaid FLOAT, Balance FLOAT, IsBBPS CHAR(1), BBPSGatewayId INT, NetAmount FLOAT, ImportId INT);
+CREATE TABLE unBusFeesCollection (BillNoId INT, BillNo VARCHAR(50), AdmissionNo INT, ColDate DATETIME, Fine FLOAT, Discount FLOAT, BillNoSeries INT, BusStopId INT, ByCheque CHAR(1), UserId INT, Remarks VARCHAR(255), Cancelled CHAR(1), Advance CHAR(1), BouncedCheque CHAR(1), AmtPaid FLOAT, Balance FLOAT, IsBBPS INT, BBPSGatewayId INT, NetAmount FLOAT, ImportId INT);
 CREATE TABLE unBusFeesCollectionDet (BillNoId INT, MonthId INT, Amount FLOAT);
 CREATE TABLE unBusFeesBillNo (BillNo VARCHAR(50));
 CREATE TABLE unBusAdvanceSettled (BusSettledId INT, AdmissionNo INT, BusStopId INT);
