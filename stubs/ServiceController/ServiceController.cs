@@ -34,7 +34,7 @@ namespace System.ServiceProcess
         public void Start()
         {
             string folder = Path.GetDirectoryName(typeof(ServiceController).Assembly.Location);
-            Process.Start(new ProcessStartInfo("mono-service", "-d:/ \"" + Path.Combine(folder, ServiceName + ".exe") + "\"") { UseShellExecute = false }).WaitForExit();
+            Process.Start(new ProcessStartInfo("mono-service", "-d:/ \"" + Path.Combine(folder, ServiceName + ".exe") + "\"")).WaitForExit();
         }
 
         public void Stop()

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using Microsoft.Win32;
 using Mono.Data.Sqlite;
@@ -124,7 +125,7 @@ namespace PLSReadSql.Tests
         public static string Run()
         {
             Console.SetIn(new StringReader(Environment.NewLine));
-            new Service1().TestStartupAndStop(null);
+            typeof(Service1).GetMethod("TestStartupAndStop", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(new Service1(), new object[] { null });
             return File.Exists(Log) ? File.ReadAllText(Log) : "";
         }
     }
