@@ -98,7 +98,7 @@ def value_bytes(kind, value):
     if kind == "float":
         return b"\x08" + struct.pack("<d", float(value))
     if kind == "datetime":
-        moment = tsql.parse_iso(value)
+        moment = tsql.parse_date(value)
         delta = moment - EPOCH
         ticks = round((delta.seconds + delta.microseconds / 1e6) * 300)
         return b"\x08" + struct.pack("<iI", delta.days, ticks)

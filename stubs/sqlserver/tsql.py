@@ -27,10 +27,6 @@ def parse_date(value):
     return None
 
 
-def parse_iso(value):
-    return parse_date(value)
-
-
 def iso(moment):
     return moment.strftime("%Y-%m-%d %H:%M:%S")
 

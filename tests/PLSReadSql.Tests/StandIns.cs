@@ -23,14 +23,14 @@ namespace PLSReadSql.Tests
         public static readonly string Data = Path.Combine(Work, "data");
         public static readonly string Uploads = Path.Combine(Work, "uploads");
         public static readonly string Payments = Path.Combine(Work, "payments.jsonl");
+        static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../.."));
         readonly Process sql, portal;
 
         public StandIns()
         {
             Directory.CreateDirectory(Data);
-            string root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../.."));
-            sql = Start(root + "/stubs/sqlserver/tds_sqlite.py --port " + SqlPort + " --data " + Data, SqlPort);
-            portal = Start(root + "/stubs/portal.py --port " + PortalPort + " --payments " + Payments + " --uploads " + Uploads, PortalPort);
+            sql = Start(Root + "/stubs/sqlserver/tds_sqlite.py --port " + SqlPort + " --data " + Data, SqlPort);
+            portal = Start(Root + "/stubs/portal.py --port " + PortalPort + " --payments " + Payments + " --uploads " + Uploads, PortalPort);
             Environment.SetEnvironmentVariable("http_proxy", "http://127.0.0.1:" + PortalPort);
             foreach (string folder in new[] { "LORRATRA/ParentLoginSync", "LORRATRA/TOWEB" })
                 Directory.CreateDirectory("/C:/" + folder);
@@ -91,8 +91,7 @@ namespace PLSReadSql.Tests
             }
             foreach (string table in tables)
                 Execute(catalog, "DROP TABLE " + table);
-            string root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../.."));
-            Execute(catalog, File.ReadAllText(root + "/database/" + script + ".sql"));
+            Execute(catalog, File.ReadAllText(Root + "/database/" + script + ".sql"));
             Execute(catalog, File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, script + ".seed.sql")));
         }
 
