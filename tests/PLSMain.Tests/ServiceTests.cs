@@ -12,14 +12,13 @@ namespace PLSMain.Tests
 {
     /// <summary>
     /// PLSMain's tick and stop on a SQL school (REGLOG on the SQL Server stand-in) and on an Access school
-    /// (REGLOG.MDB, a copy of the same SQLite file, behind the OleDb stand-in), with the readers run by
+    /// (the same SQLite file as REGLOG.MDB, behind the OleDb stand-in), with the readers run by
     /// mono-service from the test's folder, where they lie beside PLSMain.exe.
     /// </summary>
     [Collection("stand-ins")]
     public class ServiceTests : IDisposable
     {
         const string MainLog = "/C:/LORRATRA/ParentLoginSync/PLSMainlog.txt";
-        static readonly string AccessData = Path.Combine(StandIns.Work, "access");
         string reader = "PLSReadSql";
 
         public ServiceTests(StandIns standIns)
@@ -73,26 +72,17 @@ namespace PLSMain.Tests
 
         string Lock { get { return Read("/tmp/" + reader + ".exe.lock").Trim(); } }
 
-        /// <summary>An Access school: REGLOG.MDB in DataPath, PLSReadAccess the reader.</summary>
+        /// <summary>An Access school: REGLOG.MDB in DataPath, the SQL side's REGLOG under its Access name; PLSReadAccess the reader.</summary>
         void AccessSchool()
         {
             reader = "PLSReadAccess";
-            Directory.CreateDirectory(AccessData);
-            File.Copy(Path.Combine(StandIns.Data, "REGLOG.db"), Path.Combine(AccessData, "REGLOG.MDB"), true);
-            Settings("SchoolDB", "A", "DataPath", AccessData);
+            Process.Start("ln", "-sfn REGLOG.db " + Path.Combine(StandIns.Data, "REGLOG.MDB")).WaitForExit();
+            Settings("SchoolDB", "A", "DataPath", StandIns.Data);
         }
 
-        void SyncTimes(string first, string second)
+        static void SyncTimes(string first, string second)
         {
-            string sql = "UPDATE FeesSyncSettings SET SyncTime1 = '" + first + "', SyncTime2 = '" + second + "'";
-            if (reader == "PLSReadSql")
-                StandIns.Execute("REGLOG", sql);
-            else
-                using (var con = new Mono.Data.Sqlite.SqliteConnection("Data Source=" + Path.Combine(AccessData, "REGLOG.MDB")))
-                {
-                    con.Open();
-                    new Mono.Data.Sqlite.SqliteCommand(sql, con).ExecuteNonQuery();
-                }
+            StandIns.Execute("REGLOG", "UPDATE FeesSyncSettings SET SyncTime1 = '" + first + "', SyncTime2 = '" + second + "'");
         }
 
         /// <summary>The reader runs and has done its start.</summary>
@@ -201,10 +191,10 @@ namespace PLSMain.Tests
         public void Tick_FailingDatabase_IsLoggedAndNextTickTriesAgain()
         {
             AccessSchool();
-            Settings("DataPath", AccessData + "/missing");
+            Settings("DataPath", StandIns.Data + "/missing");
             Assert.Contains("Parent Login Main Service Error: ", Tick());
 
-            Settings("DataPath", AccessData);
+            Settings("DataPath", StandIns.Data);
             Assert.Contains("Databse connection established....", Tick());
         }
 
