@@ -32,12 +32,16 @@ namespace PLSReadSql.Tests
             sql = Start(Root + "/stubs/sqlserver/tds_sqlite.py --port " + SqlPort + " --data " + Data, SqlPort);
             portal = Start(Root + "/stubs/portal.py --port " + PortalPort + " --payments " + Payments + " --uploads " + Uploads, PortalPort);
             Environment.SetEnvironmentVariable("http_proxy", "http://127.0.0.1:" + PortalPort);
-            foreach (string folder in new[] { "LORRATRA/ParentLoginSync", "LORRATRA/TOWEB" })
-                Directory.CreateDirectory("/C:/" + folder);
-            // Mono maps C:\ paths when it opens a file but not in Directory calls: the upload folder
-            // answers to its Windows names too.
-            Process.Start("ln", "-sfn /C:/LORRATRA/TOWEB '/C:\\LORRATRA\\TOWEB'").WaitForExit();
-            Process.Start("ln", "-sfn /C:/LORRATRA/TOWEB '/C:\\LORRATRA\\TOWEB\\'").WaitForExit();
+            // The folders of the README's "Start a service", for PLSReadSql and for PLSReadAccess, which
+            // PLSMain's tests start too. Mono maps C:\ paths when it opens a file but not in Directory
+            // calls: each upload folder answers to its Windows names too.
+            foreach (string root in new[] { "LORRATRA", "SCPRN" })
+            {
+                Directory.CreateDirectory("/C:/" + root + "/ParentLoginSync");
+                Directory.CreateDirectory("/C:/" + root + "/TOWEB");
+                Process.Start("ln", "-sfn /C:/" + root + "/TOWEB '/C:\\" + root + "\\TOWEB'").WaitForExit();
+                Process.Start("ln", "-sfn /C:/" + root + "/TOWEB '/C:\\" + root + "\\TOWEB\\'").WaitForExit();
+            }
         }
 
         static Process Start(string arguments, int port)
