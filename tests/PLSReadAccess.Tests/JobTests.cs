@@ -49,13 +49,13 @@ namespace PLSReadAccess.Tests
         [Fact]
         public void FeesSync_BBPSRecord_RecordsGateway()
         {
-            standIns.Pay("fees", "1,102,1,A102,Ravi,I,Term 1,500,13/12/2026,Y,BILLDESK");
+            standIns.Pay("fees", "1,102,1,A102,Ravi,I,Term 1,500,13/12/2026,1,BILLDESK");
 
             string log = StandIns.Run();
 
             Assert.Contains("BBPS....", log);
             Assert.Equal("BILLDESK", Reglog("SELECT BBPSGateway FROM TMPFeesSync"));
-            Assert.Equal(((int)'Y').ToString(), School("SELECT IsBBPS FROM unFeesCollection WHERE AdmissionNo = 102"));
+            Assert.Equal("1", School("SELECT IsBBPS FROM unFeesCollection WHERE AdmissionNo = 102"));
             Assert.Equal("1", School("SELECT BBPSGatewayId FROM unFeesCollection"));
         }
 
@@ -76,11 +76,11 @@ namespace PLSReadAccess.Tests
         [Fact]
         public void BusFeesSync_BBPSRecord_RecordsGateway()
         {
-            standIns.Pay("busfees", "1,101,7,A101,Asha,I,July,300,13/12/2026,Y,BILLDESK");
+            standIns.Pay("busfees", "1,101,7,A101,Asha,I,July,300,13/12/2026,1,BILLDESK");
 
             StandIns.Run();
 
-            Assert.Equal(((int)'Y').ToString(), School("SELECT IsBBPS FROM unBusFeesCollection"));
+            Assert.Equal("1", School("SELECT IsBBPS FROM unBusFeesCollection"));
             Assert.Equal("1", School("SELECT BBPSGatewayId FROM unBusFeesCollection"));
             Assert.Equal("300", School("SELECT Amount FROM unBusFeesCollectionDet WHERE MonthId = 7"));
         }

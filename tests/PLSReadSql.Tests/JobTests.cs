@@ -63,6 +63,7 @@ namespace PLSReadSql.Tests
             string log = StandIns.Run();
 
             Assert.Contains("DueandConcessionBBPS....", log);
+            Assert.Equal("1", School("SELECT IsBBPS FROM unFeesCollection"));
             Assert.Equal("1", School("SELECT BBPSGatewayId FROM unFeesCollection"));
             Assert.Equal("SCH11000", School("SELECT BillNo FROM unFeesCollection"));
         }
@@ -78,6 +79,7 @@ namespace PLSReadSql.Tests
 
             Assert.Equal("BSCH15000", School("SELECT BillNo FROM unBusFeesCollection WHERE BillNoId = 1"));
             Assert.Equal("BSCH15001", School("SELECT BillNo FROM unBusFeesCollection WHERE BillNoId = 2"));
+            Assert.Equal("1", School("SELECT IsBBPS FROM unBusFeesCollection WHERE BillNoId = 2"));
             Assert.Equal("1", School("SELECT BBPSGatewayId FROM unBusFeesCollection WHERE BillNoId = 2"));
             Assert.Equal("300", School("SELECT Amount FROM unBusFeesCollectionDet WHERE MonthId = 7"));
             Assert.Equal("2", School("SELECT COUNT(*) FROM unBusFeesBillNo"));
