@@ -11,7 +11,7 @@ using Mono.Data.Sqlite;
 
 namespace System.Data.OleDb
 {
-    public class OleDbConnection : IDisposable
+    public class OleDbConnection
     {
         static OleDbConnection()
         {
@@ -57,11 +57,6 @@ namespace System.Data.OleDb
         {
             return new OleDbTransaction(Sqlite.BeginTransaction());
         }
-
-        public void Dispose()
-        {
-            Sqlite.Dispose();
-        }
     }
 
     public class OleDbException : Exception
@@ -94,7 +89,6 @@ namespace System.Data.OleDb
 
     public class OleDbParameter
     {
-        public string ParameterName { get; set; }
         public object Value { get; set; }
     }
 
@@ -104,7 +98,7 @@ namespace System.Data.OleDb
 
         public OleDbParameter AddWithValue(string parameterName, object value)
         {
-            OleDbParameter parameter = new OleDbParameter { ParameterName = parameterName, Value = value };
+            OleDbParameter parameter = new OleDbParameter { Value = value };
             List.Add(parameter);
             return parameter;
         }

@@ -133,74 +133,14 @@ class Reader:
     def b_varchar(self):
         return self.take(self.unpack("<B") * 2).decode("utf-16-le")
 
-    def plp(self):
-        total = self.unpack("<Q")
-        if total == 0xFFFFFFFFFFFFFFFF:
-            return None
-        data = b""
-        while True:
-            size = self.unpack("<I")
-            if size == 0:
-                return data
-            data += self.take(size)
-
     def typed_value(self):
-        """Reads TYPE_INFO and the value after it; returns the value as Python sees it."""
+        """Reads TYPE_INFO and the value after it: SqlClient sends the services' string parameters as NVARCHAR."""
         kind = self.unpack("<B")
-        if kind in (0x26, 0x6D, 0x6F, 0x68, 0x6E, 0x24):  # INTN FLTN DATETIMN BITN MONEYN GUID
-            self.take(1)
-            size = self.unpack("<B")
-            raw = self.take(size)
-            if size == 0:
-                return None
-            if kind == 0x26:
-                return int.from_bytes(raw, "little", signed=True)
-            if kind == 0x68:
-                return raw[0]
-            if kind == 0x6D:
-                return struct.unpack("<d" if size == 8 else "<f", raw)[0]
-            if kind == 0x6E:
-                return (struct.unpack("<q", raw[4:] + raw[:4])[0] if size == 8 else struct.unpack("<i", raw)[0]) / 10000
-            if kind == 0x6F:
-                days, ticks = struct.unpack("<iI", raw) if size == 8 else struct.unpack("<HH", raw)
-                moment = EPOCH + datetime.timedelta(days=days, seconds=ticks / 300 if size == 8 else ticks * 60)
-                return moment.strftime("%Y-%m-%d %H:%M:%S")
-            return raw.hex()
-        if kind in (0x6A, 0x6C):  # DECIMALN NUMERICN
-            self.take(1)
-            scale = (self.take(2))[1]
-            size = self.unpack("<B")
-            if size == 0:
-                return None
-            raw = self.take(size)
-            number = int.from_bytes(raw[1:], "little") * (1 if raw[0] else -1)
-            return number / (10 ** scale) if scale else number
-        if kind in (0xE7, 0xA7, 0xEF, 0xAF):  # NVARCHAR VARCHAR NCHAR CHAR
-            maxlen = self.unpack("<H")
-            self.take(5)
-            text = kind in (0xE7, 0xEF)
-            if maxlen == 0xFFFF:
-                raw = self.plp()
-            else:
-                size = self.unpack("<H")
-                raw = None if size == 0xFFFF else self.take(size)
-            if raw is None:
-                return None
-            return raw.decode("utf-16-le") if text else raw.decode("latin-1")
-        if kind in (0x63, 0x23):  # NTEXT TEXT
-            self.take(4)
-            self.take(5)
-            pointer = self.unpack("<B")
-            if pointer == 0:
-                return None
-            self.take(pointer + 8)
-            raw = self.take(self.unpack("<i"))
-            return raw.decode("utf-16-le" if kind == 0x63 else "latin-1")
-        if kind in (0x38, 0x7F, 0x34, 0x30, 0x32, 0x3E):  # fixed INT4 INT8 INT2 INT1 BIT FLT8
-            size = {0x38: 4, 0x7F: 8, 0x34: 2, 0x30: 1, 0x32: 1, 0x3E: 8}[kind]
-            raw = self.take(size)
-            return struct.unpack("<d", raw)[0] if kind == 0x3E else int.from_bytes(raw, "little", signed=True)
-        raise ValueError("parameter type 0x%02x is not served by this stand-in" % kind)
+        if kind != 0xE7:
+            raise ValueError("parameter type 0x%02x is not served by this stand-in" % kind)
+        self.take(7)  # maximum length, collation
+        size = self.unpack("<H")
+        return None if size == 0xFFFF else self.take(size).decode("utf-16-le")
 
 
 class Session(socketserver.BaseRequestHandler):

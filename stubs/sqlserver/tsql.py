@@ -1,7 +1,7 @@
 """Part of the SQL Server stand-in: turns the T-SQL forms the services write into SQLite.
 
 TOP n / TOP (n) / TOP (100) PERCENT, ISNULL(a,b), GETDATE(), CONVERT(type, expr[, style]) with styles
-100, 103 and 106, RIGHT, LEFT, square-bracket names, and quoted date literals ('14-Dec-2026',
+100, 103 and 106, RIGHT, square-bracket names, and quoted date literals ('14-Dec-2026',
 '14/12/2026 00:00:00') that SQL Server would convert. Dates are kept as ISO text.
 """
 import datetime
@@ -10,7 +10,7 @@ import sqlite3
 
 MONTHS = ["Jan", "Feb", "Mar", "Apr", "May", "Jun", "Jul", "Aug", "Sep", "Oct", "Nov", "Dec"]
 DATE_FORMS = ["%Y-%m-%d %H:%M:%S", "%Y-%m-%d %H:%M:%S.%f", "%Y-%m-%d", "%d/%m/%Y %H:%M:%S", "%d/%m/%Y",
-              "%d-%b-%Y", "%d %b %Y", "%d/%b/%Y", "%d-%m-%Y"]
+              "%d-%b-%Y"]
 LITERAL = re.compile(r"'((?:[^']|'')*)'")
 DATE_LITERAL = re.compile(r"^(\d{1,2}-[A-Za-z]{3}-\d{4}|\d{1,2}/\d{1,2}/\d{4}( \d{1,2}:\d{2}:\d{2})?)$")
 
@@ -35,12 +35,12 @@ def convert(kind, value, style=None):
     kind = kind.upper().replace(" ", "")
     if value is None:
         return None
-    if kind.startswith(("DATE", "SMALLDATETIME")):
+    if kind == "DATE":
         moment = parse_date(value)
         if moment is None:
             raise ValueError("Conversion failed when converting date and/or time from character string.")
-        return iso(moment.replace(hour=0, minute=0, second=0, microsecond=0) if kind == "DATE" else moment)
-    if kind.startswith(("VARCHAR", "CHAR", "NVARCHAR", "NCHAR")):
+        return iso(moment.replace(hour=0, minute=0, second=0, microsecond=0))
+    if kind.startswith(("VARCHAR", "CHAR")):
         moment = parse_date(value) if style is not None else None
         if moment is not None:
             if style == 103:
@@ -58,13 +58,9 @@ def convert(kind, value, style=None):
         size = re.search(r"\((\d+)\)", kind)
         if size:
             text = text[:int(size.group(1))]
-            if kind.startswith(("CHAR", "NCHAR")):
+            if kind.startswith("CHAR"):
                 text = text.ljust(int(size.group(1)))
         return text
-    if kind.startswith(("INT", "BIGINT", "SMALLINT")):
-        return int(float(value))
-    if kind.startswith(("FLOAT", "DECIMAL", "NUMERIC", "MONEY", "REAL")):
-        return float(value)
     return value
 
 
@@ -73,7 +69,6 @@ def connect(path):
     db.create_function("tsql_convert", -1, lambda kind, value, style=None: convert(kind, value, style))
     db.create_function("tsql_getdate", 0, lambda: iso(datetime.datetime.now()))
     db.create_function("tsql_right", 2, lambda s, n: None if s is None else str(s)[-int(n):] if n > 0 else "")
-    db.create_function("tsql_left", 2, lambda s, n: None if s is None else str(s)[:int(n)])
     return db
 
 
@@ -112,7 +107,6 @@ def translate_code(sql):
     sql = re.sub(r"\bISNULL\s*\(", "IFNULL(", sql, flags=re.I)
     sql = re.sub(r"\bGETDATE\s*\(\s*\)", "tsql_getdate()", sql, flags=re.I)
     sql = re.sub(r"\bRIGHT\s*\(", "tsql_right(", sql, flags=re.I)
-    sql = re.sub(r"\bLEFT\s*\(", "tsql_left(", sql, flags=re.I)
     sql = re.sub(r"\bCONVERT\s*\(\s*([A-Za-z]+(?:\s*\(\s*\d+\s*\))?)\s*,", r"tsql_convert('\1',", sql, flags=re.I)
     while True:
         top = re.search(r"\bSELECT(\s+DISTINCT)?\s+TOP\s*\(?\s*(\d+)\s*\)?", sql, flags=re.I)

@@ -91,6 +91,7 @@ namespace PLSReadSql.Tests
             standIns.Pay("partialfees", "1,102,7001,A102,Ravi,I,,200,10/12/2026");
 
             StandIns.Run();
+            StandIns.Execute("REGLOG", "UPDATE School SET LastSyncDate = '2026-12-01 00:00:00'");
             StandIns.Run();
 
             Assert.Equal("1", School("SELECT COUNT(*) FROM unImportPartialPayment WHERE PartialPaymentId = 7001"));
@@ -106,6 +107,7 @@ namespace PLSReadSql.Tests
             standIns.Pay("partialbusfees", "1,101,8001,A101,Asha,I,,100,10/12/2026");
 
             StandIns.Run();
+            StandIns.Execute("REGLOG", "UPDATE School SET LastSyncDate = '2026-12-01 00:00:00'");
             StandIns.Run();
 
             Assert.Equal("1", School("SELECT COUNT(*) FROM unImportBusPartialPayment WHERE PartialPaymentId = 8001"));
