@@ -10,7 +10,7 @@ namespace PLSMain
         /// </summary>
         static readonly string[] args;
 
-        static void Main()
+        static void Main(string[] args)
         {
             // Running from a console or debugger takes the test path; running under the Service
             // Control Manager takes ServiceBase.Run.

@@ -9,7 +9,7 @@ namespace PLSReadAccess
         /// <summary>
         /// The main entry point for the application.
         /// </summary>
-        static void Main()
+        static void Main(string[] args)
         {
             // From a console or debugger, this runs the start logic directly instead of handing
             // control to the service control manager.

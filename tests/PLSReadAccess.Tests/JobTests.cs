@@ -86,6 +86,46 @@ namespace PLSReadAccess.Tests
         }
 
         [Fact]
+        public void FeesSync_NormalAndBBPSInOneDownload_KeepEachKind()
+        {
+            standIns.Pay("fees", "1,101,1,A101,Asha,I,Term 1,500,13/12/2026");
+            standIns.Pay("fees", "1,102,1,A102,Ravi,I,Term 1,500,13/12/2026,1,BILLDESK");
+            standIns.Pay("busfees", "1,101,6,A101,Asha,I,June,300,13/12/2026");
+            standIns.Pay("busfees", "1,101,7,A101,Asha,I,July,300,13/12/2026,1,BILLDESK");
+
+            StandIns.Run();
+
+            Assert.Equal("", School("SELECT IsBBPS FROM unFeesCollection WHERE AdmissionNo = 101"));
+            Assert.Equal("1", School("SELECT IsBBPS FROM unFeesCollection WHERE AdmissionNo = 102"));
+            Assert.Equal("1", School("SELECT BBPSGatewayId FROM unBusFeesCollection c INNER JOIN unBusFeesCollectionDet d ON c.BillNoId = d.BillNoId WHERE MonthId = 7"));
+        }
+
+        [Fact]
+        public void FeesSync_SaveFails_LastSyncDateStays()
+        {
+            StandIns.Execute("SCHOOL20262027", "DROP TABLE unFeesBillNo");
+            standIns.Pay("fees", "1,101,1,A101,Asha,I,Term 1,500,13/12/2026");
+
+            string log = StandIns.Run();
+
+            Assert.Contains("Error While Saving : ", log);
+            Assert.Equal("2026-12-01 00:00:00", Reglog("SELECT LastSyncDate FROM School"));
+        }
+
+        [Fact]
+        public void PartialFeesSync_FineByDayFirstDate_AndCountedOverSeveralBills()
+        {
+            StandIns.Execute("SCHOOL20262027", "INSERT INTO unFineSettingDet VALUES (1, '2026-11-01 00:00:00', 80); INSERT INTO unGroupMaster VALUES (2, 'S', 'SS', 700); INSERT INTO unFeesMaster VALUES (3, 'Deposit', 2, 3); INSERT INTO unFeesSchedule VALUES (1, 1, 3, 1, 60, 'Deposit');");
+            standIns.Pay("partialfees", "1,102,7001,A102,Ravi,I,,640,10/12/2026");
+
+            StandIns.Run();
+
+            Assert.Equal("80", School("SELECT SUM(Fine) FROM unFeesCollection"));
+            Assert.Equal("2", School("SELECT COUNT(*) FROM unFeesCollection"));
+            Assert.Equal("640", School("SELECT Amount FROM unImportPartialPayment"));
+        }
+
+        [Fact]
         public void PartialFeesSync_ImportsEachPaymentOnce()
         {
             standIns.Pay("partialfees", "1,102,7001,A102,Ravi,I,,200,13/12/2026");
@@ -113,6 +153,40 @@ namespace PLSReadAccess.Tests
             Assert.Equal("150", School("SELECT Amount FROM unImportBusPartialPayment"));
             Assert.Equal("20", School("SELECT Fine FROM unBusFeesCollection WHERE ImportId = 1"));
             Assert.Equal("130", School("SELECT Amount FROM unBusFeesCollectionDet WHERE MonthId = 6"));
+        }
+
+        [Fact]
+        public void PartialBusFeesSync_PaysWhatIsStillDue()
+        {
+            standIns.Pay("busfees", "1,101,6,A101,Asha,I,June,320,13/12/2026");
+            standIns.Pay("partialbusfees", "1,101,8001,A101,Asha,I,,300,13/12/2026");
+
+            StandIns.Run();
+
+            Assert.Equal("300", School("SELECT SUM(Amount) FROM unBusFeesCollectionDet WHERE MonthId = 6"));
+            Assert.Equal("300", School("SELECT SUM(Amount) FROM unBusFeesCollectionDet WHERE MonthId = 7"));
+        }
+
+        [Fact]
+        public void PartialBusFeesSync_ExactlyCoveringAMonth_AddsNoEmptyMonth()
+        {
+            standIns.Pay("partialbusfees", "1,101,8001,A101,Asha,I,,320,13/12/2026");
+
+            StandIns.Run();
+
+            Assert.Equal("1", School("SELECT COUNT(*) FROM unBusFeesCollectionDet"));
+        }
+
+        [Fact]
+        public void PartialBusFeesSync_SaveFails_IsLoggedAndLastSyncDateStays()
+        {
+            StandIns.Execute("SCHOOL20262027", "DROP TABLE unBusFeesBillNo");
+            standIns.Pay("partialbusfees", "1,101,8001,A101,Asha,I,,150,13/12/2026");
+
+            string log = StandIns.Run();
+
+            Assert.Contains("Error While Saving : ", log);
+            Assert.Equal("2026-12-01 00:00:00", Reglog("SELECT LastSyncDate FROM School"));
         }
 
         [Fact]

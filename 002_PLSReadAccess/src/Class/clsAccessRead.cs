@@ -64,7 +64,7 @@ namespace PLSReadAccess.Class
 
             if (Strings.InStr(1, Strings.Trim(clsGeneral.getAccessServerDate()), " ", CompareMethod.Binary)  > 0)
             {
-                dateTo = Strings.Left(Strings.Trim(clsGeneral.getAccessServerDate()), Strings.InStr(1, Strings.Trim(clsGeneral.getAccessServerDate()), " ", CompareMethod.Binary));
+                dateTo = Strings.Replace(Strings.Trim(Strings.Left(Strings.Trim(clsGeneral.getAccessServerDate()), Strings.InStr(1, Strings.Trim(clsGeneral.getAccessServerDate()), " ", CompareMethod.Binary))), "/", "-", 1, -1, CompareMethod.Binary);
             }
             else
             {
@@ -317,13 +317,15 @@ namespace PLSReadAccess.Class
                 AppendLine(filePath, "Fees Collection Saving........");
                 for (int i = 0; i < dsFees.Tables[0].Rows.Count; i++)
                 {
+                    gCnstisBBPS = !Convert.IsDBNull(dsFees.Tables[0].Rows[i]["BBPS"]);
+                    gCnstisNormal = !gCnstisBBPS;
                     if (gCnstisNormal == true)
                     {
                         getCourseIdandAdmissiontypeId(Convert.ToInt32(dsFees.Tables[0].Rows[i]["AdmissionNo"]), dsFees.Tables[0].Rows[i]["ColDate"].ToString(), Convert.ToInt32(dsFees.Tables[0].Rows[i]["InstallmentId"]), Convert.ToDouble(dsFees.Tables[0].Rows[i]["Amount"]),0,null);
                     }
                     else if (gCnstisBBPS == true)
                     {
-                        getCourseIdandAdmissiontypeId(Convert.ToInt32(dsFees.Tables[0].Rows[i]["AdmissionNo"]), dsFees.Tables[0].Rows[i]["ColDate"].ToString(), Convert.ToInt32(dsFees.Tables[0].Rows[i]["InstallmentId"]), Convert.ToDouble(dsFees.Tables[0].Rows[i]["Amount"]), Convert.ToChar(dsFees.Tables[0].Rows[i]["BBPS"]), Convert.ToString(dsFees.Tables[0].Rows[i]["BBPSGateway"]));
+                        getCourseIdandAdmissiontypeId(Convert.ToInt32(dsFees.Tables[0].Rows[i]["AdmissionNo"]), dsFees.Tables[0].Rows[i]["ColDate"].ToString(), Convert.ToInt32(dsFees.Tables[0].Rows[i]["InstallmentId"]), Convert.ToDouble(dsFees.Tables[0].Rows[i]["Amount"]), Convert.ToInt32(dsFees.Tables[0].Rows[i]["BBPS"]), Convert.ToString(dsFees.Tables[0].Rows[i]["BBPSGateway"]));
                     }
 
                 }
@@ -1225,6 +1227,7 @@ namespace PLSReadAccess.Class
                     transObj.Rollback();
                 }
                 AppendLine(filePath,"Error While Saving : "+ex.Message);
+                throw;
             }
         }
 
@@ -1261,6 +1264,7 @@ namespace PLSReadAccess.Class
                 double amt;
                 double total = 0;
                 double totalAmt;
+                double importFine = fine;
 
                 billCode = getNewIdFromAccess("BillNoCode", "unFeesCollection");
                 transObj = conSchool.BeginTransaction();
@@ -1301,7 +1305,7 @@ namespace PLSReadAccess.Class
 
                 importId = getNewIdFromAccess("ImportId", "unImportPartialPayment", conSchool, transObj);
 
-                totalAmt = total + fine;
+                totalAmt = total + importFine;
 
                 new OleDbCommand(" INSERT INTO unImportPartialPayment (ImportId,PartialPaymentId,AdmissionNo,Amount)" + " VALUES (" + importId + "," + PartialPaymentId + "," + admNo + "," + totalAmt  + ")", conSchool, transObj).ExecuteNonQuery();
 
@@ -1324,6 +1328,7 @@ namespace PLSReadAccess.Class
                     transObj.Rollback();
                 }
                 AppendLine(filePath, "Error While Saving : " + ex.Message);
+                throw;
             }
         }
 
@@ -1373,13 +1378,15 @@ namespace PLSReadAccess.Class
 
                 for (int i = 0; i < dsFees.Tables[0].Rows.Count; i++)
                 {
+                    gCnstisBBPS = !Convert.IsDBNull(dsFees.Tables[0].Rows[i]["BBPS"]);
+                    gCnstisNormal = !gCnstisBBPS;
                     if (gCnstisNormal == true)
                     {
                         saveBusbill(Convert.ToInt32(dsFees.Tables[0].Rows[i]["AdmissionNo"]), dsFees.Tables[0].Rows[i]["ColDate"].ToString(), Convert.ToInt32(dsFees.Tables[0].Rows[i]["InstallmentId"]), Convert.ToDouble(dsFees.Tables[0].Rows[i]["Amount"]), 0, null);
                     }
                     else
                     {
-                        saveBusbill(Convert.ToInt32(dsFees.Tables[0].Rows[i]["AdmissionNo"]), dsFees.Tables[0].Rows[i]["ColDate"].ToString(), Convert.ToInt32(dsFees.Tables[0].Rows[i]["InstallmentId"]), Convert.ToDouble(dsFees.Tables[0].Rows[i]["Amount"]), Convert.ToChar(dsFees.Tables[0].Rows[i]["BBPS"]), Convert.ToString(dsFees.Tables[0].Rows[i]["BBPSGateway"]));
+                        saveBusbill(Convert.ToInt32(dsFees.Tables[0].Rows[i]["AdmissionNo"]), dsFees.Tables[0].Rows[i]["ColDate"].ToString(), Convert.ToInt32(dsFees.Tables[0].Rows[i]["InstallmentId"]), Convert.ToDouble(dsFees.Tables[0].Rows[i]["Amount"]), Convert.ToInt32(dsFees.Tables[0].Rows[i]["BBPS"]), Convert.ToString(dsFees.Tables[0].Rows[i]["BBPSGateway"]));
                     }
                 }
             }
@@ -1433,21 +1440,34 @@ namespace PLSReadAccess.Class
 
                 for (int i = 0; i <= dtFees.Rows.Count - 1; i++)
                 {
+                    double due = Convert.ToDouble(dtFees.Rows[i]["Amount"]) - Convert.ToDouble(dtFees.Rows[i]["Paid"]);
+                    if (remitAmount <= 0)
+                    {
+                        break;
+                    }
+                    if (due <= 0)
+                    {
+                        continue;
+                    }
                     fine = getBusFineSync(Convert.ToInt16(dtFees.Rows[i]["MonthId"]), courseId, remitDate);
                     if (fine > 0)
                     {
+                        fine = Math.Min(fine, remitAmount);
                         remitAmount = remitAmount - fine;
                         fineTotal = fineTotal + fine;
                     }
 
-                    if (remitAmount >= Convert.ToDouble(dtFees.Rows[i]["Amount"]))
+                    if (remitAmount >= due)
                     {
-                        dtFeesCollection.Rows.Add(Convert.ToInt16(dtFees.Rows[i]["MonthId"]), Convert.ToDouble(dtFees.Rows[i]["Amount"]), Convert.ToInt16(dtFees.Rows[i]["BusMonthOrder"]));
-                        remitAmount = remitAmount - Convert.ToDouble(dtFees.Rows[i]["Amount"]);
+                        dtFeesCollection.Rows.Add(Convert.ToInt16(dtFees.Rows[i]["MonthId"]), due, Convert.ToInt16(dtFees.Rows[i]["BusMonthOrder"]));
+                        remitAmount = remitAmount - due;
                     }
                     else
                     {
-                        dtFeesCollection.Rows.Add(Convert.ToInt16(dtFees.Rows[i]["MonthId"]), remitAmount, Convert.ToInt16(dtFees.Rows[i]["BusMonthOrder"]));
+                        if (remitAmount > 0)
+                        {
+                            dtFeesCollection.Rows.Add(Convert.ToInt16(dtFees.Rows[i]["MonthId"]), remitAmount, Convert.ToInt16(dtFees.Rows[i]["BusMonthOrder"]));
+                        }
                         break;
                     }
                 }
@@ -1566,12 +1586,14 @@ namespace PLSReadAccess.Class
                     transObj.Rollback();
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
                 if (transObStatus == true)
                 {
                     transObj.Rollback();
                 }
+                AppendLine(filePath, "Error While Saving : " + ex.Message);
+                throw;
             }
         }
 
@@ -1627,11 +1649,11 @@ namespace PLSReadAccess.Class
             transObj = conSchool.BeginTransaction();
             transObStatus = true;
 
-            if ((drAry.Length != 0) && ((Convert.ToInt64(drAry[0][2]) - Convert.ToInt64(drAry[0][3])) > 0))
+            if ((drAry.Length != 0) && ((Convert.ToDouble(drAry[0][2]) - Convert.ToDouble(drAry[0][3])) > 0))
             {
                 billId = getNewIdFromAccess("BillNoId", "unBusFeesCollection", conSchool, transObj);
                 
-                amt = Convert.ToInt64(drAry[0][2]) - Convert.ToInt64(drAry[0][3]);
+                amt = Convert.ToDouble(drAry[0][2]) - Convert.ToDouble(drAry[0][3]);
 
                 if (remitAmount > amt)
                 {
@@ -2119,7 +2141,9 @@ namespace PLSReadAccess.Class
         /// </summary>
         private static double getFineSync(long installmentId, long courseId, string remitDate)
         {
-            return Convert.ToDouble(new OleDbCommand(" SELECT TOP 1 Amount FROM unFineSetting INNER JOIN " + " unFineSettingDet ON unFineSetting.SettingId = " + " unFineSettingDet.SettingId WHERE courseId = " + courseId + " AND InstallmentId = " + installmentId + " AND FineDate <= #" + remitDate + "# ORDER BY FineDate DESC", conSchool).ExecuteScalar());
+            OleDbCommand cmdFine = new OleDbCommand(" SELECT TOP 1 Amount FROM unFineSetting INNER JOIN " + " unFineSettingDet ON unFineSetting.SettingId = " + " unFineSettingDet.SettingId WHERE courseId = " + courseId + " AND InstallmentId = " + installmentId + " AND FineDate <= ? ORDER BY FineDate DESC", conSchool);
+            cmdFine.Parameters.Add("@FineDate", OleDbType.Date).Value = Convert.ToDateTime(remitDate);
+            return Convert.ToDouble(cmdFine.ExecuteScalar());
         }
 
         /// <summary>
@@ -2209,7 +2233,9 @@ namespace PLSReadAccess.Class
         /// </summary>
         private static double getBusFineSync(long monthId, long courseId, string remitDate)
         {
-            return Convert.ToDouble(new OleDbCommand(" SELECT TOP 1 Amount FROM unBusFineSetting INNER JOIN " + " unBusFineSettingDet ON unBusFineSetting.SettingId = unBusFineSettingDet.SettingId " + " WHERE courseId = " + courseId + " AND " + " MonthId = " + monthId + " AND FineDate <= #" + remitDate + "# ORDER BY FineDate DESC", conSchool).ExecuteScalar());
+            OleDbCommand cmdFine = new OleDbCommand(" SELECT TOP 1 Amount FROM unBusFineSetting INNER JOIN " + " unBusFineSettingDet ON unBusFineSetting.SettingId = unBusFineSettingDet.SettingId " + " WHERE courseId = " + courseId + " AND " + " MonthId = " + monthId + " AND FineDate <= ? ORDER BY FineDate DESC", conSchool);
+            cmdFine.Parameters.Add("@FineDate", OleDbType.Date).Value = Convert.ToDateTime(remitDate);
+            return Convert.ToDouble(cmdFine.ExecuteScalar());
         }
 
         /// <summary>
