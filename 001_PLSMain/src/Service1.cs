@@ -257,7 +257,7 @@ namespace PLSMain
         private void InitializeComponent()
         {
             components = new System.ComponentModel.Container();
-            this.ServiceName = "Service1";
+            this.ServiceName = "PLSMain";
         }
 
         #endregion

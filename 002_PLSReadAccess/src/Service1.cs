@@ -104,7 +104,7 @@ namespace PLSReadAccess
         private void InitializeComponent()
         {
             components = new System.ComponentModel.Container();
-            this.ServiceName = "Service1";
+            this.ServiceName = "PLSReadAccess";
         }
     }
 }

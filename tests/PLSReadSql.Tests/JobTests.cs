@@ -69,6 +69,30 @@ namespace PLSReadSql.Tests
         }
 
         [Fact]
+        public void FeesSync_EachKindInOneDownload_KeepsItsOwnFields()
+        {
+            standIns.Pay("fees", "1,101,1,A101,Asha,I,Term 1,500,10/12/2026");
+            standIns.Pay("fees", "1,102,1,A102,Ravi,I,Term 1,500,0,500,10/12/2026,1,BILLDESK");
+
+            StandIns.Run();
+
+            Assert.Equal("", School("SELECT IsBBPS FROM unFeesCollection WHERE AdmissionNo = 101"));
+            Assert.Equal("1", School("SELECT IsBBPS FROM unFeesCollection WHERE AdmissionNo = 102"));
+        }
+
+        [Fact]
+        public void FeesSync_ConcessionNotYetExpired_IsApplied()
+        {
+            StandIns.Execute("REGISTER", "UPDATE Parameters SET ParamValue = 'TRUE' WHERE ParamName = 'CONCESSION_SETTINGS'");
+            StandIns.Execute("SCHOOL20262027", "INSERT INTO unConcessionSetting VALUES (1, 1, 1, 1); INSERT INTO unConcessionSettingDet VALUES (1, 10, 0, '2026-12-31 00:00:00'); INSERT INTO unConcessionSettingFees VALUES (1, 1);");
+            standIns.Pay("fees", "1,101,1,A101,Asha,I,Term 1,500,40,460,10/12/2026");
+
+            StandIns.Run();
+
+            Assert.Equal("10", School("SELECT ConcessionPer FROM unFeesCollectionDet WHERE FeesId = 1"));
+        }
+
+        [Fact]
         public void BusFeesSync_NormalAndBBPS_BecomeBusBills()
         {
             standIns.Pay("busfees", "1,101,6,A101,Asha,I,June,300,10/12/2026");
@@ -116,6 +140,48 @@ namespace PLSReadSql.Tests
         }
 
         [Fact]
+        public void PartialFeesSync_OverSeveralBills_ImportsTheFineToo()
+        {
+            StandIns.Execute("SCHOOL20262027", "INSERT INTO unGroupMaster VALUES (2, 'S', 'SS', 700); INSERT INTO unFeesMaster VALUES (3, 'Deposit', 2, 3); INSERT INTO unFeesSchedule VALUES (1, 1, 3, 1, 60, 'Deposit');");
+            standIns.Pay("partialfees", "1,102,7001,A102,Ravi,I,,610,10/12/2026");
+
+            StandIns.Run();
+
+            Assert.Equal("2", School("SELECT COUNT(*) FROM unFeesCollection"));
+            Assert.Equal("610", School("SELECT Amount FROM unImportPartialPayment"));
+        }
+
+        [Fact]
+        public void PartialSync_SaveFails_IsLoggedAndLastSyncDateStays()
+        {
+            StandIns.Execute("SCHOOL20262027", "DROP TABLE unFeesBillNo");
+            standIns.Pay("partialfees", "1,102,7001,A102,Ravi,I,,200,10/12/2026");
+
+            Assert.Contains("Error While Saving : ", StandIns.Run());
+            Assert.Equal("2026-12-01 00:00:00", StandIns.Scalar("REGLOG", "SELECT LastSyncDate FROM School"));
+
+            StandIns.Execute("SCHOOL20262027", "CREATE TABLE unFeesBillNo (BillNo VARCHAR(50)); DROP TABLE unBusFeesBillNo");
+            File.WriteAllText(StandIns.Payments, "");
+            standIns.Pay("partialbusfees", "1,101,8001,A101,Asha,I,,100,10/12/2026");
+
+            Assert.Contains("Error While Saving : ", StandIns.Run());
+            Assert.Equal("2026-12-01 00:00:00", StandIns.Scalar("REGLOG", "SELECT LastSyncDate FROM School"));
+        }
+
+        [Fact]
+        public void PartialBusFeesSync_PaysWhatIsStillDue_AndAddsNoEmptyMonth()
+        {
+            standIns.Pay("busfees", "1,101,6,A101,Asha,I,June,320,10/12/2026");
+            standIns.Pay("partialbusfees", "1,101,8001,A101,Asha,I,,300,10/12/2026");
+
+            StandIns.Run();
+
+            Assert.Equal("300", School("SELECT SUM(Amount) FROM unBusFeesCollectionDet WHERE MonthId = 6"));
+            Assert.Equal("300", School("SELECT SUM(Amount) FROM unBusFeesCollectionDet WHERE MonthId = 7"));
+            Assert.Equal("2", School("SELECT COUNT(*) FROM unBusFeesCollectionDet"));
+        }
+
+        [Fact]
         public void LastSyncDate_BecomesServerDate_AndBoundsTheNextDownload()
         {
             standIns.Pay("fees", "1,101,1,A101,Asha,I,Term 1,500,30/11/2026", "2026-11-30");
@@ -156,6 +222,29 @@ namespace PLSReadSql.Tests
         }
 
         [Fact]
+        public void SplitUpload_FineGoesToTheFeesAccountThatTakesIt()
+        {
+            StandIns.Execute("REGISTER", "UPDATE Parameters SET ParamValue = 'TRUE' WHERE ParamName = 'FEESONLINE_SPLIT_PAYMENT'");
+            StandIns.Execute("REGLOG", "UPDATE FeesSyncSettings SET FeesAutoSync = 'N', FeesAutoUpload = 'Y'");
+
+            StandIns.Run();
+
+            Assert.Contains("<accountamount>550</accountamount>", Uploaded("onlinefeespayment"));
+            Assert.Contains("<accountamount>320</accountamount>", Uploaded("onlinebusfeespayment"));
+        }
+
+        [Fact]
+        public void BusUpload_LastYearDueMonth_TakesTheFirstMonthsDates()
+        {
+            StandIns.Execute("SCHOOL20262027", "INSERT INTO unBusMonths VALUES (-999, 'Last Year', 0, NULL, NULL); INSERT INTO unBusSchedule VALUES (1, -999, 1, 100);");
+            StandIns.Execute("REGLOG", "UPDATE FeesSyncSettings SET FeesAutoSync = 'N', FeesAutoUpload = 'Y', GenaralFeesUpload = 'N'");
+
+            StandIns.Run();
+
+            Assert.Contains("<InstallmentName>Last Year</InstallmentName>", Uploaded("onlinebusfeespayment"));
+        }
+
+        [Fact]
         public void SettingsOtherThanY_RunNoStep()
         {
             StandIns.Execute("REGLOG", "UPDATE FeesSyncSettings SET FeesAutoSync = 'y', FeesAutoUpload = 'N'");
@@ -189,6 +278,30 @@ namespace PLSReadSql.Tests
 
             Assert.Contains("Error While Connect DataBase", log);
             Assert.Equal("N", StandIns.Scalar("REGLOG", "SELECT ConnectStatus FROM School"));
+        }
+
+        [Fact]
+        public void SchoolWithoutAcademicYear_GetsNoPaymentsOfTheSchoolBefore()
+        {
+            string data = Path.Combine(StandIns.Work, "second");
+            Directory.CreateDirectory(data);
+            File.Delete(Path.Combine(data, "REGISTER.db"));
+            using (var con = new Mono.Data.Sqlite.SqliteConnection("Data Source=" + Path.Combine(data, "REGISTER.db")))
+            {
+                con.Open();
+                new Mono.Data.Sqlite.SqliteCommand(File.ReadAllText(StandIns.Root + "/database/register.sql") + File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "register.seed.sql")) + "DELETE FROM AcademicYear;", con).ExecuteNonQuery();
+            }
+            System.Diagnostics.Process second = StandIns.Start(StandIns.Root + "/stubs/sqlserver/tds_sqlite.py --port 11434 --data " + data, 11434);
+            StandIns.Execute("REGLOG", "INSERT INTO School VALUES (2, 'ORG1', 2, 'Second', '127.0.0.1,11434', 'Y', '2026-12-01 00:00:00', NULL)");
+            standIns.Pay("fees", "1,101,1,A101,Asha,I,Term 1,500,10/12/2026");
+            standIns.Pay("fees", "2,102,1,A102,Ravi,I,Term 1,500,10/12/2026");
+
+            StandIns.Run();
+            second.Kill();
+
+            Assert.Equal("1", School("SELECT COUNT(*) FROM unFeesCollection WHERE AdmissionNo = 101"));
+            Assert.Equal("0", School("SELECT COUNT(*) FROM unFeesCollection WHERE AdmissionNo = 102"));
+            Assert.Equal("N", StandIns.Scalar("REGLOG", "SELECT ConnectStatus FROM School WHERE SchoolId = 2"));
         }
 
         [Fact]

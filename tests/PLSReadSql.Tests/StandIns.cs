@@ -23,7 +23,7 @@ namespace PLSReadSql.Tests
         public static readonly string Data = Path.Combine(Work, "data");
         public static readonly string Uploads = Path.Combine(Work, "uploads");
         public static readonly string Payments = Path.Combine(Work, "payments.jsonl");
-        static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../.."));
+        internal static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../.."));
         readonly Process sql, portal;
 
         public StandIns()
@@ -44,7 +44,7 @@ namespace PLSReadSql.Tests
             }
         }
 
-        static Process Start(string arguments, int port)
+        internal static Process Start(string arguments, int port)
         {
             Process process = Process.Start(new ProcessStartInfo("python3", arguments) { UseShellExecute = false });
             for (int i = 0; i < 100; i++)

@@ -380,6 +380,11 @@ namespace PLSReadAccess.Class
                 {
                     conReg.Close();
                 }
+                if (conSchool != null)
+                {
+                    conSchool.Close();
+                    conSchool = null;
+                }
                 conReg = new OleDbConnection(regFile);
                 conReg.Open();
                 AppendLine(filePath, "Connecting to Register....");

@@ -311,6 +311,9 @@ namespace PLSReadSql.Class
 
                 for (int i = 0; i < dst.Tables[0].Rows.Count; i++)
                 {
+                    gCnstisBBPS = !Convert.IsDBNull(dst.Tables[0].Rows[i]["BBPS"]);
+                    gCnstisDueandConcession = !gCnstisBBPS && !Convert.IsDBNull(dst.Tables[0].Rows[i]["DueAmount"]);
+                    gCnstisNormal = !gCnstisBBPS && !gCnstisDueandConcession;
                     if (gCnstisNormal)
                     {
                         getCourseIdandAdmissiontypeId(Convert.ToInt32(dst.Tables[0].Rows[i]["AdmissionNo"]), dst.Tables[0].Rows[i]["ColDate"].ToString(), Convert.ToInt32(dst.Tables[0].Rows[i]["InstallmentId"]), Convert.ToDouble(dst.Tables[0].Rows[i]["Amount"]));
@@ -323,7 +326,7 @@ namespace PLSReadSql.Class
 
                     else if(gCnstisBBPS)
                     {
-                        getCourseIdandAdmissiontypeId(Convert.ToInt32(dst.Tables[0].Rows[i]["AdmissionNo"]), dst.Tables[0].Rows[i]["ColDate"].ToString(), Convert.ToInt32(dst.Tables[0].Rows[i]["InstallmentId"]), Convert.ToDouble(dst.Tables[0].Rows[i]["Amount"]), Convert.ToDouble(dst.Tables[0].Rows[i]["DueAmount"]), Convert.ToDouble(dst.Tables[0].Rows[i]["ConcessionAmount"]),Convert.ToChar(dst.Tables[0].Rows[i]["BBPS"]), Convert.ToString(dst.Tables[0].Rows[i]["BBPSGateway"]));
+                        getCourseIdandAdmissiontypeId(Convert.ToInt32(dst.Tables[0].Rows[i]["AdmissionNo"]), dst.Tables[0].Rows[i]["ColDate"].ToString(), Convert.ToInt32(dst.Tables[0].Rows[i]["InstallmentId"]), Convert.ToDouble(dst.Tables[0].Rows[i]["Amount"]), Convert.ToDouble(dst.Tables[0].Rows[i]["DueAmount"]), Convert.ToDouble(dst.Tables[0].Rows[i]["ConcessionAmount"]),Convert.ToInt32(dst.Tables[0].Rows[i]["BBPS"]), Convert.ToString(dst.Tables[0].Rows[i]["BBPSGateway"]));
                     
                     
                     }
@@ -389,6 +392,11 @@ namespace PLSReadSql.Class
                     {
                         conReg.Close();
                     }
+                }
+                if (conSchool != null)
+                {
+                    conSchool.Close();
+                    conSchool = null;
                 }
                 conReg = new SqlConnection(myConString);
                 conReg.Open();
@@ -816,7 +824,7 @@ namespace PLSReadSql.Class
                       "FROM unConcessionSetting INNER JOIN unConcessionSettingDet ON unConcessionSetting.SettingId = unConcessionSettingDet.SettingId " + 
                       "INNER JOIN unConcessionSettingFees ON unConcessionSetting.SettingId = unConcessionSettingFees.SettingId " +
                       "WHERE CourseId=" + courseId + " AND unConcessionSetting.AdmissionTypeId=" + admTypeId + 
-                     " AND (unConcessionSettingDet.ExpiryDate <= " + " CONVERT(date,'"+remitdate+"', 103) " +  " OR unConcessionSettingDet.ExpiryDate IS NULL " +")";
+                     " AND (unConcessionSettingDet.ExpiryDate >= " + " CONVERT(date,'"+remitdate+"', 103) " +  " OR unConcessionSettingDet.ExpiryDate IS NULL " +")";
 
 
             Qsps = "SELECT Q1.FeesId, Q1.FeesName,Q1.GroupId," +
@@ -1170,6 +1178,7 @@ namespace PLSReadSql.Class
                 double prepaid = 0;
                 double TotalPaidAmount = 0;
                 double Totamt = 0;
+                double importFine = fine;
 
                 BillNoCode = getNewId("BillNoCode", "unFeesCollection");
 
@@ -1220,7 +1229,7 @@ namespace PLSReadSql.Class
                 //#PartialPayment
                 rsImpId = getNewId("ImportId", "unImportPartialPayment", conSchool, transObj);
 
-                Totamt = TotalPaidAmount + fine;
+                Totamt = TotalPaidAmount + importFine;
 
                 strQry = " INSERT INTO unImportPartialPayment (ImportId,PartialPaymentId,AdmissionNo,Amount) " + 
                     " VALUES (" + rsImpId + "," + PartialPaymentId + ","+ admNo + "," + Totamt + ")";
@@ -1241,12 +1250,14 @@ namespace PLSReadSql.Class
 
 
             }
-            catch (Exception)
+            catch (Exception ex)
             {
                 if (transObStatus)
                 {
                     transObj.Rollback();
                 }
+                AppendLine(filePath, "Error While Saving : " + ex.Message);
+                throw;
             }
         }
 
@@ -1538,13 +1549,14 @@ namespace PLSReadSql.Class
 
                 for (int i = 0; i < dst.Tables[0].Rows.Count; i++)
                 {
+                    gCnstisNormal = Convert.IsDBNull(dst.Tables[0].Rows[i]["BBPS"]);
                     if (gCnstisNormal)
                     {
                         saveBusbill(Convert.ToInt32(dst.Tables[0].Rows[i]["AdmissionNo"]), dst.Tables[0].Rows[i]["ColDate"].ToString(), Convert.ToInt32(dst.Tables[0].Rows[i]["InstallmentId"]), Convert.ToDouble(dst.Tables[0].Rows[i]["Amount"]));
                     }
                     else
                     {
-                        saveBusbill(Convert.ToInt32(dst.Tables[0].Rows[i]["AdmissionNo"]), dst.Tables[0].Rows[i]["ColDate"].ToString(), Convert.ToInt32(dst.Tables[0].Rows[i]["InstallmentId"]), Convert.ToDouble(dst.Tables[0].Rows[i]["Amount"]),Convert.ToChar(dst.Tables[0].Rows[i]["BBPS"]), Convert.ToString(dst.Tables[0].Rows[i]["BBPSGateway"]));
+                        saveBusbill(Convert.ToInt32(dst.Tables[0].Rows[i]["AdmissionNo"]), dst.Tables[0].Rows[i]["ColDate"].ToString(), Convert.ToInt32(dst.Tables[0].Rows[i]["InstallmentId"]), Convert.ToDouble(dst.Tables[0].Rows[i]["Amount"]),Convert.ToInt32(dst.Tables[0].Rows[i]["BBPS"]), Convert.ToString(dst.Tables[0].Rows[i]["BBPSGateway"]));
                     }
                 }
             }
@@ -1627,9 +1639,9 @@ namespace PLSReadSql.Class
             transObj = conSchool.BeginTransaction();
             transObStatus = true;
 
-            if (rsBus.Length != 0 && Convert.ToInt64(rsBus[0][4]) - Convert.ToInt64(rsBus[0][5]) > 0)
+            if (rsBus.Length != 0 && Convert.ToDouble(rsBus[0][4]) - Convert.ToDouble(rsBus[0][5]) > 0)
             {
-                pendingamt = (Convert.ToInt64(rsBus[0][4]) - Convert.ToInt64(rsBus[0][5]));
+                pendingamt = (Convert.ToDouble(rsBus[0][4]) - Convert.ToDouble(rsBus[0][5]));
                 if (remitAmount > pendingamt)
                 {
                     fine = Convert.ToDouble(remitAmount) - pendingamt;
@@ -1715,21 +1727,34 @@ namespace PLSReadSql.Class
 
                 for (int i = 0; i <= dttable.Rows.Count - 1; i++)
                 {
+                    double due = Convert.ToDouble(dttable.Rows[i]["Amount"]) - Convert.ToDouble(dttable.Rows[i]["Paid"]);
+                    if (remitAmount <= 0)
+                    {
+                        break;
+                    }
+                    if (due <= 0)
+                    {
+                        continue;
+                    }
                     Fine = getBusFineSync(Convert.ToInt16(dttable.Rows[i]["MonthId"]), courseId, transObj, remitDate);
                     if (Fine > 0)
                     {
+                        Fine = Math.Min(Fine, remitAmount);
                         remitAmount -= Fine;
                         dtnotval += Fine;
                     }
 
-                    if (remitAmount >= Convert.ToDouble(dttable.Rows[i]["Amount"]))
+                    if (remitAmount >= due)
                     {
-                        DTBusTable.Rows.Add(Convert.ToInt16(dttable.Rows[i]["MonthId"]), Convert.ToDouble(dttable.Rows[i]["Amount"]), Convert.ToInt16(dttable.Rows[i]["BusMonthOrder"]));
-                        remitAmount -= Convert.ToDouble(dttable.Rows[i]["Amount"]);
+                        DTBusTable.Rows.Add(Convert.ToInt16(dttable.Rows[i]["MonthId"]), due, Convert.ToInt16(dttable.Rows[i]["BusMonthOrder"]));
+                        remitAmount -= due;
                     }
                     else
                     {
-                        DTBusTable.Rows.Add(Convert.ToInt16(dttable.Rows[i]["MonthId"]), remitAmount, Convert.ToInt16(dttable.Rows[i]["BusMonthOrder"]));
+                        if (remitAmount > 0)
+                        {
+                            DTBusTable.Rows.Add(Convert.ToInt16(dttable.Rows[i]["MonthId"]), remitAmount, Convert.ToInt16(dttable.Rows[i]["BusMonthOrder"]));
+                        }
                         break;
 
                     }
@@ -1860,12 +1885,14 @@ namespace PLSReadSql.Class
 
 
             }
-            catch (Exception)
+            catch (Exception ex)
             {
                 if (transObStatus)
                 {
                     transObj.Rollback();
                 }
+                AppendLine(filePath, "Error While Saving : " + ex.Message);
+                throw;
             }
 
         }
@@ -2155,7 +2182,7 @@ namespace PLSReadSql.Class
 
                                     for (irow1 = 0; irow1 <= dtNoofbank.Rows.Count - 1; irow1++)
                                     {
-                                        if (dtNoFineAcco.Rows[0]["AccountMerchantCode"] != dtNoofbank.Rows[irow1]["AccountMerchantCode"])
+                                        if (dtNoFineAcco.Rows.Count == 0 || !Equals(dtNoFineAcco.Rows[0]["AccountMerchantCode"], dtNoofbank.Rows[irow1]["AccountMerchantCode"]))
                                         {
 
                                             Appendxml(filePath, "\t\t\t\t\t<account>");
@@ -2717,7 +2744,7 @@ namespace PLSReadSql.Class
 
                                             if (dtNoofbank.Rows.Count > 0)
                                             {
-                                                if (dtNoofbank.Rows[No]["AccountMerchantCode"] != dtNoofBus.Rows[No]["AccountMerchantCode"])
+                                                if (dtNoofBus.Rows.Count == 0 || !Equals(dtNoofbank.Rows[No]["AccountMerchantCode"], dtNoofBus.Rows[No]["AccountMerchantCode"]))
                                                 {
                                                     Appendxml(filePath, "\t\t\t\t\t<account>");
                                                     Appendxml(filePath, "\t\t\t\t\t<accountmerchantid>" + dtNoofbank.Rows[No]["AccountMerchantCode"] + "</accountmerchantid>");
@@ -2925,7 +2952,7 @@ namespace PLSReadSql.Class
 
                                                    DataTable DTemp = new DataTable();
 
-                                                   DTemp = clsGeneral.getDataTable("Select  CONVERT(VARCHAR(10), DueDate, 103) as DueDate, CONVERT(VARCHAR(10), ColStartDate, 103) as ColStartDate from unBusMonths where InstallmentId<>" + gCnstLastYearDueId + " order By DueDate Asc ", conSchool);
+                                                   DTemp = clsGeneral.getDataTable("Select  CONVERT(VARCHAR(10), DueDate, 103) as DueDate, CONVERT(VARCHAR(10), ColStartDate, 103) as ColStartDate from unBusMonths where MonthId<>" + gCnstLastYearDueId + " order By DueDate Asc ", conSchool);
                                                    if (DTemp.Rows.Count > 0)
                                                    {
                                                        Appendxml(filePath, "\t\t\t\t\t<colstartdate>" + DTemp.Rows[0]["colstartdate"] + "</colstartdate>");
@@ -2953,7 +2980,7 @@ namespace PLSReadSql.Class
                                                {
                                                    DataTable DTemp = new DataTable();
 
-                                                   DTemp = clsGeneral.getDataTable("Select  CONVERT(VARCHAR(10), DueDate, 103) as DueDate, CONVERT(VARCHAR(10), ColStartDate, 103) as ColStartDate from unBusMonths where InstallmentId<>" + gCnstLastYearDueId + " order By DueDate Asc ", conSchool);
+                                                   DTemp = clsGeneral.getDataTable("Select  CONVERT(VARCHAR(10), DueDate, 103) as DueDate, CONVERT(VARCHAR(10), ColStartDate, 103) as ColStartDate from unBusMonths where MonthId<>" + gCnstLastYearDueId + " order By DueDate Asc ", conSchool);
                                                    if (DTemp.Rows.Count > 0)
                                                    {
                                                        Appendxml(filePath, "\t\t\t\t\t<colstartdate>" + DTemp.Rows[0]["colstartdate"] + "</colstartdate>");
