@@ -152,9 +152,15 @@ namespace PLSReadSql.Tests
         }
 
         [Fact]
-        public void PartialSync_SaveFails_IsLoggedAndLastSyncDateStays()
+        public void Sync_SaveFails_IsLoggedAndLastSyncDateStays()
         {
             StandIns.Execute("SCHOOL20262027", "DROP TABLE unFeesBillNo");
+            standIns.Pay("fees", "1,101,1,A101,Asha,I,Term 1,500,10/12/2026");
+
+            StandIns.Run();
+            Assert.Equal("2026-12-01 00:00:00", StandIns.Scalar("REGLOG", "SELECT LastSyncDate FROM School"));
+
+            File.WriteAllText(StandIns.Payments, "");
             standIns.Pay("partialfees", "1,102,7001,A102,Ravi,I,,200,10/12/2026");
 
             Assert.Contains("Error While Saving : ", StandIns.Run());

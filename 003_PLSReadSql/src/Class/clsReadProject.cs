@@ -1147,6 +1147,7 @@ namespace PLSReadSql.Class
                 {
                     transObj.Rollback();
                 }
+                throw;
             }
         }
 
