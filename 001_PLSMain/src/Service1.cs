@@ -120,9 +120,9 @@ namespace PLSMain
         public void connectAccessReadService()
         {
             // Both sides are strings, so they match only when the text is identical, formatted as
-            // "Medium Time" for example "2:30 PM". The server time is queried again for the second
+            // "Medium Time" for example "2:30 PM". The server time is queried again for each
             // comparison.
-            if (clsProject.getAccessServerTime() == clsProject.getAccessFirstSyncTime() || clsProject.getAccessServerTime() == clsProject.getAccessSecondSyncTime())
+            if (clsProject.getAccessServerTime() == clsProject.getAccessFirstSyncTime() || clsProject.getAccessServerTime() == clsProject.getAccessSecondSyncTime() || clsProject.getAccessServerTime() == clsProject.getAccessThirdSyncTime())
             {
                 System.ServiceProcess.ServiceController oService;
                 oService = new System.ServiceProcess.ServiceController();
@@ -136,15 +136,18 @@ namespace PLSMain
                 {
                     clsProject.AppendLine(@"C:\LORRATRA\ParentLoginSync\PLSMainlog.txt", "Attempting to Stop!");
                     oService.Stop();
-                    // Busy-waits with no delay and no timeout, so if the reader service never
-                    // reaches Stopped, this tick thread spins forever.
-                    while (s != "Stopped")
+                    // Waits at most 30 seconds, looking four times a second, for the reader
+                    // service to reach Stopped.
+                    DateTime stopDeadline = DateTime.Now.AddSeconds(30);
+                    while (s != "Stopped" && DateTime.Now < stopDeadline)
                     {
+                        System.Threading.Thread.Sleep(250);
                         oService.Refresh();
                         s = oService.Status.ToString();
                     }
 
-                    clsProject.AppendLine(@"C:\LORRATRA\ParentLoginSync\PLSMainlog.txt", "Service Stopped!!");
+                    if (s == "Stopped")
+                        clsProject.AppendLine(@"C:\LORRATRA\ParentLoginSync\PLSMainlog.txt", "Service Stopped!!");
                 }
 
                 // Also true after the stop loop above ends, so a running service gets a restart,
@@ -155,30 +158,34 @@ namespace PLSMain
 
                     oService.Start();
                     string previousStatus = "";
-                    // Logs each distinct status once while waiting. Like the stop loop, it has no
-                    // delay and no timeout.
-                    while (s != "Running")
+                    // Logs each distinct status once while waiting. Like the stop loop, it waits at
+                    // most 30 seconds.
+                    DateTime startDeadline = DateTime.Now.AddSeconds(30);
+                    while (s != "Running" && DateTime.Now < startDeadline)
                     {
                         if (s != previousStatus)
                         {
                             clsProject.AppendLine(@"C:\LORRATRA\ParentLoginSync\PLSMainlog.txt", "Status: " + s);
                         }
                         previousStatus = s;
+                        System.Threading.Thread.Sleep(250);
                         oService.Refresh();
                         s = oService.Status.ToString();
                     }
 
-                    clsProject.AppendLine(@"C:\LORRATRA\ParentLoginSync\PLSMainlog.txt", "Service Started!!");
+                    if (s == "Running")
+                        clsProject.AppendLine(@"C:\LORRATRA\ParentLoginSync\PLSMainlog.txt", "Service Started!!");
                 }
+                oService.Close();
             }
         }
 
         public void connectSQLReadService()
         {
             // The server time comes from CONVERT style 100 with the last 7 characters kept and
-            // trimmed, for example "2:30PM". SyncTime1 and SyncTime2 have their spaces stripped so
-            // that "2:30 PM" compares equal.
-            if (clsProject.getSQLServerTime() == clsProject.getSQLFirstSyncTime() || clsProject.getSQLServerTime() == clsProject.getSQLSecondSyncTime())
+            // trimmed, for example "2:30PM". SyncTime1, SyncTime2 and SyncTime3 have their spaces
+            // stripped so that "2:30 PM" compares equal.
+            if (clsProject.getSQLServerTime() == clsProject.getSQLFirstSyncTime() || clsProject.getSQLServerTime() == clsProject.getSQLSecondSyncTime() || clsProject.getSQLServerTime() == clsProject.getSQLThirdSyncTime())
             {
                 System.ServiceProcess.ServiceController oService;
                 oService = new System.ServiceProcess.ServiceController();
@@ -190,15 +197,17 @@ namespace PLSMain
                 {
                     clsProject.AppendLine(@"C:\LORRATRA\ParentLoginSync\PLSMainlog.txt", "Attempting to Stop!");
                     oService.Stop();
-                    // Spins until the reader service reports Stopped, with no delay and no
-                    // timeout.
-                    while (s != "Stopped")
+                    // Waits at most 30 seconds for the reader service to report Stopped.
+                    DateTime stopDeadline = DateTime.Now.AddSeconds(30);
+                    while (s != "Stopped" && DateTime.Now < stopDeadline)
                     {
+                        System.Threading.Thread.Sleep(250);
                         oService.Refresh();
                         s = oService.Status.ToString();
                     }
 
-                    clsProject.AppendLine(@"C:\LORRATRA\ParentLoginSync\PLSMainlog.txt", "Service Stopped!!");
+                    if (s == "Stopped")
+                        clsProject.AppendLine(@"C:\LORRATRA\ParentLoginSync\PLSMainlog.txt", "Service Stopped!!");
                 }
 
                 if (s == "Stopped")
@@ -207,21 +216,25 @@ namespace PLSMain
 
                     oService.Start();
                     string previousStatus = "";
-                    // Spins until the reader service reports Running; a status is logged only when
-                    // it changes.
-                    while (s != "Running")
+                    // Waits at most 30 seconds for the reader service to report Running; a status
+                    // is logged only when it changes.
+                    DateTime startDeadline = DateTime.Now.AddSeconds(30);
+                    while (s != "Running" && DateTime.Now < startDeadline)
                     {
                         if (s != previousStatus)
                         {
                             clsProject.AppendLine(@"C:\LORRATRA\ParentLoginSync\PLSMainlog.txt", "Status: " + s);
                         }
                         previousStatus = s;
+                        System.Threading.Thread.Sleep(250);
                         oService.Refresh();
                         s = oService.Status.ToString();
                     }
 
-                    clsProject.AppendLine(@"C:\LORRATRA\ParentLoginSync\PLSMainlog.txt", "Service Started!!");
+                    if (s == "Running")
+                        clsProject.AppendLine(@"C:\LORRATRA\ParentLoginSync\PLSMainlog.txt", "Service Started!!");
                 }
+                oService.Close();
             }
         }
 

@@ -37,6 +37,11 @@ namespace System.ServiceProcess
             Process.Start(new ProcessStartInfo("mono-service", "-d:/ \"" + Path.Combine(folder, ServiceName + ".exe") + "\"")).WaitForExit();
         }
 
+        /// <summary>Nothing is held between calls.</summary>
+        public void Close()
+        {
+        }
+
         public void Stop()
         {
             int pid = Pid();

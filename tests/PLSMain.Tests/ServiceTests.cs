@@ -174,6 +174,20 @@ namespace PLSMain.Tests
         }
 
         [Fact]
+        public void AtSyncTime_ReaderThatDoesNotStart_TickGivesUp()
+        {
+            // A lock left by a reader that died in its start keeps mono-service from starting it.
+            File.WriteAllText("/tmp/" + reader + ".exe.lock", "999999");
+            SyncTimes(Time(Now), "");
+
+            System.Threading.Tasks.Task<string> tick = System.Threading.Tasks.Task.Run(() => Tick());
+
+            Assert.True(tick.Wait(TimeSpan.FromSeconds(60)));
+            Assert.Contains("Status: Stopped", tick.Result);
+            Assert.DoesNotContain("Service Started!!", tick.Result);
+        }
+
+        [Fact]
         public void AtAnotherMinute_NothingIsRestarted()
         {
             StartReader();
