@@ -150,7 +150,7 @@ namespace PLSMain
                         clsProject.AppendLine(@"C:\LORRATRA\ParentLoginSync\PLSMainlog.txt", "Service Stopped!!");
                 }
 
-                // Also true after the stop loop above ends, so a running service gets a restart,
+                // Also true once the stop loop above sees Stopped, so a running service gets a restart,
                 // not just a stop.
                 if (s == "Stopped")
                 {
