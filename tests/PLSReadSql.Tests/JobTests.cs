@@ -177,6 +177,7 @@ namespace PLSReadSql.Tests
         [Fact]
         public void PartialBusFeesSync_PaysWhatIsStillDue_AndAddsNoEmptyMonth()
         {
+            StandIns.Execute("SCHOOL20262027", "INSERT INTO unBusMonths VALUES (8, 'August', 3, '2026-08-10 00:00:00', '2026-08-01 00:00:00'); INSERT INTO unBusSchedule VALUES (1, 8, 1, 300);");
             standIns.Pay("busfees", "1,101,6,A101,Asha,I,June,320,10/12/2026");
             standIns.Pay("partialbusfees", "1,101,8001,A101,Asha,I,,300,10/12/2026");
 
