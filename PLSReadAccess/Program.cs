@@ -5,7 +5,6 @@ namespace PLSReadAccess
 {
     static class Program
     {
-        static readonly string[] args;
         /// <summary>
         /// The main entry point for the application.
         /// </summary>
