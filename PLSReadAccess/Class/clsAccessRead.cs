@@ -490,7 +490,7 @@ namespace PLSReadAccess.Class
 
                 if (string.IsNullOrEmpty(dtCourse.Rows[0]["AdmissionTypeId"].ToString()))
                 {
-                    admTypeId = 1;
+                    admTypeId = gCnstGeneralStudentId;
                 }
                 else
                 {
@@ -519,7 +519,7 @@ namespace PLSReadAccess.Class
 
                 if (string.IsNullOrEmpty(dtCourse.Rows[0]["AdmissionTypeId"].ToString()))
                 {
-                    admTypeId = 1;
+                    admTypeId = gCnstGeneralStudentId;
                 }
                 else
                 {
@@ -785,11 +785,11 @@ namespace PLSReadAccess.Class
             serLastno = 0;
             if (isPaymentGatewaySepSeries)
             {
-                serLastno = getBillNoSeries(-1, "N", 1, "GEN", Strings.Left(gPaymentModePaymentGateway, 1));
+                serLastno = getBillNoSeries(-1, gCnstNormalGroup, 1, clsGeneral.GENERAL, Strings.Left(gPaymentModePaymentGateway, 1));
             }
             else
             {
-                serLastno = getBillNoSeries(-1, "N", 1, "GEN");
+                serLastno = getBillNoSeries(-1, gCnstNormalGroup, 1, clsGeneral.GENERAL);
             }
                        
             strFirstBillNo = schoolId + System.Convert.ToString(serLastno);
@@ -838,12 +838,12 @@ namespace PLSReadAccess.Class
                     case gCnstSeparateSeriesGroup:
                         if (isPaymentGatewaySepSeries)
                         {
-                            serCurLastno2 = getBillNoSeries(groupId, strGrpType, grpoMinNo, "GEN", "P");
+                            serCurLastno2 = getBillNoSeries(groupId, strGrpType, grpoMinNo, clsGeneral.GENERAL, gPaymentModePaymentgatewayShort);
                             strBillNo = gPaymentGatewayPrefix + strPrefix + System.Convert.ToString(serCurLastno2);
                         }
                         else
                         {
-                            serCurLastno2 = getBillNoSeries(groupId, strGrpType, grpoMinNo, "GEN");
+                            serCurLastno2 = getBillNoSeries(groupId, strGrpType, grpoMinNo, clsGeneral.GENERAL);
                             strBillNo = strPrefix + System.Convert.ToString(serCurLastno2);
                         }
                         dttableFees.Rows[i]["FeeBillNo"] = strBillNo;
@@ -910,7 +910,7 @@ namespace PLSReadAccess.Class
             {
                 switch (feesForm)
                 {
-                    case "GEN":
+                    case clsGeneral.GENERAL:
                         if (gDiffMiscSeries == "FALSE" && serNextno > serLastno)
                         {
                             serLastno = serNextno;
@@ -920,7 +920,7 @@ namespace PLSReadAccess.Class
                             serLastno = serNextno2;
                         }
                         break;
-                    case "MISC":
+                    case clsGeneral.MISC:
                         if (gDiffMiscSeries == "FALSE")
                         {
                             if (serNextno > serLastno)
@@ -937,7 +937,7 @@ namespace PLSReadAccess.Class
                             serLastno = serNextno;
                         }
                         break;
-                    case "BUS":
+                    case clsGeneral.BUS:
                         if (gDiffBusSeries == "FALSE")
                         {
                             if (serNextno2 > serLastno)
@@ -1503,11 +1503,11 @@ namespace PLSReadAccess.Class
 
                 if (isPaymentGatewaySepSeries)
                 {
-                    strbillNo = getBillNoSeries(-1, "N", 1, "BUS", "P").ToString();
+                    strbillNo = getBillNoSeries(-1, gCnstNormalGroup, 1, clsGeneral.BUS, gPaymentModePaymentgatewayShort).ToString();
                 }
                 else
                 {
-                    strbillNo = getBillNoSeries(-1, "N", 1, "BUS").ToString();
+                    strbillNo = getBillNoSeries(-1, gCnstNormalGroup, 1, clsGeneral.BUS).ToString();
                 }
                 if (gDiffBusSeries == "TRUE")
                 {
@@ -1618,11 +1618,11 @@ namespace PLSReadAccess.Class
 
             if (isPaymentGatewaySepSeries)
             {
-                strbillNo = getBillNoSeries( -1, "N", 1, "BUS", "P" ).ToString();
+                strbillNo = getBillNoSeries(-1, gCnstNormalGroup, 1, clsGeneral.BUS, gPaymentModePaymentgatewayShort).ToString();
             }
             else
             {
-                strbillNo = getBillNoSeries(-1, "N", 1, "BUS").ToString();
+                strbillNo = getBillNoSeries(-1, gCnstNormalGroup, 1, clsGeneral.BUS).ToString();
             }
             if (gDiffBusSeries == "TRUE")
             {

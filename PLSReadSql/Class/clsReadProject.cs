@@ -1391,7 +1391,7 @@ namespace PLSReadSql.Class
             long generalBillNo = 0;
             long tempBillNo = 0;
             string strPaymode;
-            if (grpType != "S")
+            if (grpType != gCnstSeparateSeriesGroup)
             {
                 startingNo = gFeesBillStartingNo;
             }
@@ -1409,9 +1409,9 @@ namespace PLSReadSql.Class
             }
             if (grpId == -1)
             {
-                generalBillNo = getNewId("BillNoSeries", "((unFeesCollection INNER JOIN unFeesCollectionDet ON unFeesCollection.BillNoId = unFeesCollectionDet.BillNoId) INNER JOIN unFeesMaster ON unFeesCollectionDet.FeesId = unFeesMaster.FeesId) INNER JOIN unGroupMaster ON unFeesMaster.GroupId =  unGroupMaster.GroupId WHERE unGroupMaster.GroupType<> " + clsGeneral.strSQL("S") + strPaymode);
+                generalBillNo = getNewId("BillNoSeries", "((unFeesCollection INNER JOIN unFeesCollectionDet ON unFeesCollection.BillNoId = unFeesCollectionDet.BillNoId) INNER JOIN unFeesMaster ON unFeesCollectionDet.FeesId = unFeesMaster.FeesId) INNER JOIN unGroupMaster ON unFeesMaster.GroupId =  unGroupMaster.GroupId WHERE unGroupMaster.GroupType<> " + clsGeneral.strSQL(gCnstSeparateSeriesGroup) + strPaymode);
 
-                tempBillNo = getNewId("BillNoSeries", "((unTempFeesCollection INNER JOIN unTempFeesCollectionDet ON unTempFeesCollection.BillNoId = unTempFeesCollectionDet.BillNoId) INNER JOIN unFeesMaster ON unTempFeesCollectionDet.FeesId = unFeesMaster.FeesId) INNER JOIN unGroupMaster ON unFeesMaster.GroupId =  unGroupMaster.GroupId WHERE unGroupMaster.GroupType<> " + clsGeneral.strSQL("S") + strPaymode);
+                tempBillNo = getNewId("BillNoSeries", "((unTempFeesCollection INNER JOIN unTempFeesCollectionDet ON unTempFeesCollection.BillNoId = unTempFeesCollectionDet.BillNoId) INNER JOIN unFeesMaster ON unTempFeesCollectionDet.FeesId = unFeesMaster.FeesId) INNER JOIN unGroupMaster ON unFeesMaster.GroupId =  unGroupMaster.GroupId WHERE unGroupMaster.GroupType<> " + clsGeneral.strSQL(gCnstSeparateSeriesGroup) + strPaymode);
 
             }
             else
