@@ -1513,22 +1513,22 @@ namespace PLSReadAccess.Class
                 {
                     if (isPaymentGatewaySepSeries)
                     {
-                        billNo = gPaymentGatewayPrefix + "B" + schoolId + Convert.ToString(strbillNo);
+                        billNo = gPaymentGatewayPrefix + "B" + schoolId + strbillNo;
                     }
                     else
                     {
-                        billNo = "B" + schoolId + Convert.ToString(strbillNo);
+                        billNo = "B" + schoolId + strbillNo;
                     }
                 }
                 else
                 {
                     if (isPaymentGatewaySepSeries)
                     {
-                        billNo = gPaymentGatewayPrefix + schoolId + Convert.ToString(strbillNo);
+                        billNo = gPaymentGatewayPrefix + schoolId + strbillNo;
                     }
                     else
                     {
-                        billNo = schoolId + Convert.ToString(strbillNo);
+                        billNo = schoolId + strbillNo;
                     }
                 }
                 transObj = conSchool.BeginTransaction();
@@ -1628,22 +1628,22 @@ namespace PLSReadAccess.Class
             {
                 if (isPaymentGatewaySepSeries)
                 {
-                    billNo = gPaymentGatewayPrefix + "B" + schoolId + Convert.ToString(strbillNo);
+                    billNo = gPaymentGatewayPrefix + "B" + schoolId + strbillNo;
                 }
                 else
                 {
-                    billNo = "B" + schoolId + Convert.ToString(strbillNo);
+                    billNo = "B" + schoolId + strbillNo;
                 }
             }
             else
             {
                 if (isPaymentGatewaySepSeries)
                 {
-                    billNo = gPaymentGatewayPrefix + schoolId + Convert.ToString(strbillNo);
+                    billNo = gPaymentGatewayPrefix + schoolId + strbillNo;
                 }
                 else
                 {
-                    billNo = schoolId + Convert.ToString(strbillNo);
+                    billNo = schoolId + strbillNo;
                 }
             }
 

@@ -655,21 +655,21 @@ namespace PLSReadSql.Class
 
                     //*******************
 
-                    if (remitAmount > Convert.ToDouble(caution))
+                    if (remitAmount > caution)
                     {
-                        dtTable.Rows.Add(i + 1, Convert.ToInt16(dttable.Rows[i]["InstallmentId"]), Convert.ToInt16(dttable.Rows[i]["FeesId"]), Convert.ToDouble(discount), discountprec, dis,
-                        Convert.ToDouble(dttable.Rows[i]["Amount"]), Convert.ToDouble(caution), Convert.ToInt16(dttable.Rows[i]["GroupId"]), groupTypeCH,
+                        dtTable.Rows.Add(i + 1, Convert.ToInt16(dttable.Rows[i]["InstallmentId"]), Convert.ToInt16(dttable.Rows[i]["FeesId"]), discount, discountprec, dis,
+                        Convert.ToDouble(dttable.Rows[i]["Amount"]), caution, Convert.ToInt16(dttable.Rows[i]["GroupId"]), groupTypeCH,
                         dttable.Rows[i]["BillNoPrefix"].ToString(), Convert.ToInt32(dttable.Rows[i]["StartingBillNo"]), dttable.Rows[i]["Narration"].ToString());
 
-                        remitAmount -= Convert.ToDouble(caution);
+                        remitAmount -= caution;
                     }
                     else
                     {
                         dtTable.Rows.Add(i + 1, Convert.ToInt16(dttable.Rows[i]["InstallmentId"]), Convert.ToInt16(dttable.Rows[i]["FeesId"]), discount, discountprec, dis,
-                        Convert.ToDouble(dttable.Rows[i]["Amount"]), Math.Abs(Convert.ToDouble(remitAmount)), Convert.ToInt16(dttable.Rows[i]["GroupId"]), groupTypeCH,
+                        Convert.ToDouble(dttable.Rows[i]["Amount"]), Math.Abs(remitAmount), Convert.ToInt16(dttable.Rows[i]["GroupId"]), groupTypeCH,
                         dttable.Rows[i]["BillNoPrefix"].ToString(), Convert.ToInt32(dttable.Rows[i]["StartingBillNo"]), dttable.Rows[i]["Narration"].ToString());
 
-                        remitAmount -= Convert.ToDouble(caution);
+                        remitAmount -= caution;
                         break;
 
                     }
@@ -1613,22 +1613,22 @@ namespace PLSReadSql.Class
             {
                 if (isPaymentGatewaySepSeries == true)
                 {
-                    BillNo = gPaymentGatewayPrefix + "B" + schoolId + Convert.ToString(ONLINENO);
+                    BillNo = gPaymentGatewayPrefix + "B" + schoolId + ONLINENO;
                 }
                 else
                 {
-                    BillNo = "B" + schoolId + Convert.ToString(ONLINENO);
+                    BillNo = "B" + schoolId + ONLINENO;
                 }
             }
             else
             {
                 if (isPaymentGatewaySepSeries == true)
                 {
-                    BillNo = gPaymentGatewayPrefix + schoolId + Convert.ToString(ONLINENO);
+                    BillNo = gPaymentGatewayPrefix + schoolId + ONLINENO;
                 }
                 else
                 {
-                    BillNo = schoolId + Convert.ToString(ONLINENO);
+                    BillNo = schoolId + ONLINENO;
                 }
             }
             DataTable dttable = new DataTable();
@@ -1645,7 +1645,7 @@ namespace PLSReadSql.Class
                 pendingamt = (Convert.ToDouble(rsBus[0][4]) - Convert.ToDouble(rsBus[0][5]));
                 if (remitAmount > pendingamt)
                 {
-                    fine = Convert.ToDouble(remitAmount) - pendingamt;
+                    fine = remitAmount - pendingamt;
                 }
 
 
@@ -1793,22 +1793,22 @@ namespace PLSReadSql.Class
                 {
                     if (isPaymentGatewaySepSeries == true)
                     {
-                        BillNo = gPaymentGatewayPrefix + "B" + schoolId + Convert.ToString(ONLINENO);
+                        BillNo = gPaymentGatewayPrefix + "B" + schoolId + ONLINENO;
                     }
                     else
                     {
-                        BillNo = "B" + schoolId + Convert.ToString(ONLINENO);
+                        BillNo = "B" + schoolId + ONLINENO;
                     }
                 }
                 else
                 {
                     if (isPaymentGatewaySepSeries == true)
                     {
-                        BillNo = gPaymentGatewayPrefix + schoolId + Convert.ToString(ONLINENO);
+                        BillNo = gPaymentGatewayPrefix + schoolId + ONLINENO;
                     }
                     else
                     {
-                        BillNo = schoolId + Convert.ToString(ONLINENO);
+                        BillNo = schoolId + ONLINENO;
                     }
                 }
                 transObj = conSchool.BeginTransaction();
@@ -2195,7 +2195,7 @@ namespace PLSReadSql.Class
 
                                             double opbal = Convert.ToDouble(dtNoofbank.Rows[irow1]["SumOfAmount"]);
 
-                                            Appendxml(filePath, "\t\t\t\t\t<accountamount>" + Convert.ToDouble(opbal) + "</accountamount>");
+                                            Appendxml(filePath, "\t\t\t\t\t<accountamount>" + opbal + "</accountamount>");
                                             Appendxml(filePath, "\t\t\t\t\t</account>");
                                         }
                                         else
@@ -2209,7 +2209,7 @@ namespace PLSReadSql.Class
 
                                             double opbal = (Convert.ToDouble(dtNoofbank.Rows[irow1]["SumOfAmount"]) + fine);
 
-                                            Appendxml(filePath, "\t\t\t\t\t<accountamount>" + Convert.ToDouble(opbal) + "</accountamount>");
+                                            Appendxml(filePath, "\t\t\t\t\t<accountamount>" + opbal + "</accountamount>");
                                             Appendxml(filePath, "\t\t\t\t\t</account>");
 
                                             COUNTFLAG = 2;
@@ -2226,7 +2226,7 @@ namespace PLSReadSql.Class
                                             Appendxml(filePath, "\t\t\t\t\t<ifsc>" + dtNoFineAcco.Rows[0]["IFSC"].ToString() + "</ifsc>");
                                             Appendxml(filePath, "\t\t\t\t\t<accountno>" + dtNoFineAcco.Rows[0]["AccountNo"].ToString() + "</accountno>");
 
-                                            Appendxml(filePath, "\t\t\t\t\t<accountamount>" + Convert.ToDouble(fine) + "</accountamount>");
+                                            Appendxml(filePath, "\t\t\t\t\t<accountamount>" + fine + "</accountamount>");
                                             Appendxml(filePath, "\t\t\t\t\t</account>");
                                         }
                                     }
@@ -2311,7 +2311,7 @@ namespace PLSReadSql.Class
 
                                             double opbal = Convert.ToDouble(dtSplit.Rows[irow1]["SumOfAmount"]);
 
-                                            Appendxml(filePath, "\t\t\t\t\t<accountamount>" + Convert.ToDouble(opbal) + "</accountamount>");
+                                            Appendxml(filePath, "\t\t\t\t\t<accountamount>" + opbal + "</accountamount>");
                                             Appendxml(filePath, "\t\t\t\t\t</account>");
                                         }
 
@@ -2753,7 +2753,7 @@ namespace PLSReadSql.Class
                                                     Appendxml(filePath, "\t\t\t\t\t<accountno>" + dtNoofbank.Rows[No]["AccountNo"].ToString() + "</accountno>");
 
 
-                                                    Appendxml(filePath, "\t\t\t\t\t<accountamount>" + Convert.ToDouble(ConAmt) + "</accountamount>");
+                                                    Appendxml(filePath, "\t\t\t\t\t<accountamount>" + ConAmt + "</accountamount>");
                                                     Appendxml(filePath, "\t\t\t\t\t</account>");
                                                 }
                                                 else
@@ -2767,7 +2767,7 @@ namespace PLSReadSql.Class
 
                                                     ConAmt = ConAmt + fine;
 
-                                                    Appendxml(filePath, "\t\t\t\t\t<accountamount>" + Convert.ToDouble(ConAmt) + "</accountamount>");
+                                                    Appendxml(filePath, "\t\t\t\t\t<accountamount>" + ConAmt + "</accountamount>");
                                                     Appendxml(filePath, "\t\t\t\t\t</account>");
 
                                                     COUNTFLAG = 2;
@@ -2784,7 +2784,7 @@ namespace PLSReadSql.Class
                                                     Appendxml(filePath, "\t\t\t\t\t<accountno>" + dtNoofBus.Rows[No]["AccountNo"].ToString() + "</accountno>");
 
 
-                                                    Appendxml(filePath, "\t\t\t\t\t<accountamount>" + Convert.ToDouble(fine) + "</accountamount>");
+                                                    Appendxml(filePath, "\t\t\t\t\t<accountamount>" + fine + "</accountamount>");
                                                     Appendxml(filePath, "\t\t\t\t\t</account>");
                                                 }
                                             }
@@ -2849,7 +2849,7 @@ namespace PLSReadSql.Class
                                                 Appendxml(filePath, "\t\t\t\t\t<accountno>" + dtNoofbank.Rows[No]["AccountNo"].ToString() + "</accountno>");
 
 
-                                                Appendxml(filePath, "\t\t\t\t\t<accountamount>" + Convert.ToDouble(installmentdue) + "</accountamount>");
+                                                Appendxml(filePath, "\t\t\t\t\t<accountamount>" + installmentdue + "</accountamount>");
                                                 Appendxml(filePath, "\t\t\t\t\t</account>");
                                             }
 
