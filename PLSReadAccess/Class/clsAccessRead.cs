@@ -1262,7 +1262,6 @@ namespace PLSReadAccess.Class
             try
             {
                 int i = 0;
-                string strRec = null;
                 long billId = 0, importId;
                 long billCode;
                 bool isInsert = false;

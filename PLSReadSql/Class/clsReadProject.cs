@@ -117,9 +117,8 @@ namespace PLSReadSql.Class
                                     if (FieldArray.Length == 9)//Normal
                                     {
                                         gCnstisNormal = true;
-                                        string NomrmalInsertQry = "INSERT INTO TMPFeesSync(InstallationId,AdmissionNo,InstallmentId,AdmissionNoActual,Name,Standard,InstallmentName,Amount,ColDate) VALUES ( @p0,@p1,@p2,@p3,@p4,@p5,@p6,@p7,CONVERT(DATE,@p8, 103) )";
                                         AppendLine(filePath, "Normal....");
-                                        insertSyncRow(NomrmalInsertQry, FieldArray);
+                                        insertSyncRow("INSERT INTO TMPFeesSync(InstallationId,AdmissionNo,InstallmentId,AdmissionNoActual,Name,Standard,InstallmentName,Amount,ColDate) VALUES ( @p0,@p1,@p2,@p3,@p4,@p5,@p6,@p7,CONVERT(DATE,@p8, 103) )", FieldArray);
 
                                     }
                                     else if (FieldArray.Length == 11) //FeesSplit
@@ -697,7 +696,6 @@ namespace PLSReadSql.Class
 
             double Fine = 0;
             string groupTypeCH = null;
-            double caution = 0;
             double dtnotval = 0;
             int Notmt = 0;
 
