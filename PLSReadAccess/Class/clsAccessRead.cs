@@ -2252,7 +2252,7 @@ namespace PLSReadAccess.Class
             //Get customer website information stored in parameters
             string strHost = clsGeneral.getAccessParams("WEBSITE-HOST", conReg);
             string strId = clsGeneral.getAccessParams("WEBSITE-ID", conReg);
-            string snacPath;
+            string strWebRequest;
             var wc = new WebClient();
             wc.Credentials = CredentialCache.DefaultCredentials;
 
@@ -2261,8 +2261,8 @@ namespace PLSReadAccess.Class
                 if(strWebService == "FEES")
                 {
                     fileName = "C:\\SCPRN\\TOWEB\\onlinefeespayment.zip";
-                    snacPath = "uploadonlinefees.php";
-                    wc.UploadFile("http://" + strHost + "/AdministrativeTools/" + snacPath + "?ORGID=" + strId, "POST", fileName);
+                    strWebRequest = "uploadonlinefees.php";
+                    wc.UploadFile("http://" + strHost + "/AdministrativeTools/" + strWebRequest + "?ORGID=" + strId, "POST", fileName);
                     wc.Dispose();
                     wc = null;
                     AppendLine(filePath, "Fees collection uploading completed....");
@@ -2272,8 +2272,8 @@ namespace PLSReadAccess.Class
                 else
                 {
                     fileName = "C:\\\\SCPRN\\\\TOWEB\\\\onlinebusfeespayment.zip";
-                    snacPath = "uploadonlinebusfees.php";
-                    wc.UploadFile("http://" + strHost + "/AdministrativeTools/" + snacPath + "?ORGID=" + strId, "POST", fileName);
+                    strWebRequest = "uploadonlinebusfees.php";
+                    wc.UploadFile("http://" + strHost + "/AdministrativeTools/" + strWebRequest + "?ORGID=" + strId, "POST", fileName);
                     wc.Dispose();
                     wc = null;
                     AppendLine(filePath, "Bus Fees collection uploading completed....");

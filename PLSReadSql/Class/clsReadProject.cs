@@ -71,11 +71,11 @@ namespace PLSReadSql.Class
             string result;
             string resultBus;
             string ORGID;
-            string LastSyncDate;
+            string dateTo;
 
             ORGID = getOrgId();
 
-            LastSyncDate = clsGeneral.getServerDate();
+            dateTo = clsGeneral.getServerDate();
 
             SqlConnection conAddress = clsConnection.conSqlRegLog;
             SqlCommand cmdAddress = new SqlCommand("SELECT SchoolId, OrgId, InstallationId, InstallationName, DBLocation, AutoConnect,REPLACE(RTRIM(CONVERT(CHAR(15),LastSyncDate,106)),' ','-') AS LastSyncDate FROM School WHERE AutoConnect ='Y'", conAddress);
@@ -93,7 +93,7 @@ namespace PLSReadSql.Class
                 {
                     lastSyncDate = dstAddress.Tables[0].Rows[i]["LastSyncDate"].ToString();
 
-                    URL = "http://fees-portal.example/parentlogin/jsondownloadfees.php?" + "ORGID=" + ORGID + "&datefrom=" + lastSyncDate + "&dateto=" + LastSyncDate;
+                    URL = "http://fees-portal.example/parentlogin/jsondownloadfees.php?" + "ORGID=" + ORGID + "&datefrom=" + lastSyncDate + "&dateto=" + dateTo;
                     WebClient Client = new WebClient();
                     result = Client.DownloadString(URL);
 
@@ -158,7 +158,7 @@ namespace PLSReadSql.Class
 
                     //++Bus Fees Collection  
 
-                    URL = "http://fees-portal.example/parentlogin/jsondownloadbusfees.php?" + "ORGID=" + ORGID + "&datefrom=" + lastSyncDate + "&dateto=" + LastSyncDate;
+                    URL = "http://fees-portal.example/parentlogin/jsondownloadbusfees.php?" + "ORGID=" + ORGID + "&datefrom=" + lastSyncDate + "&dateto=" + dateTo;
                     WebClient Clients = new WebClient();
                     resultBus = Clients.DownloadString(URL);
 
@@ -206,7 +206,7 @@ namespace PLSReadSql.Class
                     //--Bus Fees Collection
                     //++Partial Fees Collection            
 
-                    URL = "http://fees-portal.example/parentlogin/jsondownloadpartialfees.php?" + "ORGID=" + ORGID + "&datefrom=" + lastSyncDate + "&dateto=" + LastSyncDate;
+                    URL = "http://fees-portal.example/parentlogin/jsondownloadpartialfees.php?" + "ORGID=" + ORGID + "&datefrom=" + lastSyncDate + "&dateto=" + dateTo;
                     WebClient Clientpartial = new WebClient();
                     result = Clientpartial.DownloadString(URL);
 
@@ -240,7 +240,7 @@ namespace PLSReadSql.Class
                     }
                     //++Partial Bus Fees Collection
 
-                    URL = "http://fees-portal.example/parentlogin/jsondownloadpartialbusfees.php?" + "ORGID=" + ORGID + "&datefrom=" + lastSyncDate + "&dateto=" + LastSyncDate;
+                    URL = "http://fees-portal.example/parentlogin/jsondownloadpartialbusfees.php?" + "ORGID=" + ORGID + "&datefrom=" + lastSyncDate + "&dateto=" + dateTo;
                     WebClient ClientpartialBus = new WebClient();
                     resultBus = ClientpartialBus.DownloadString(URL);
 
@@ -535,14 +535,14 @@ namespace PLSReadSql.Class
         public static void fillOnlineFeesCollection(long admNo, long courseId, long admTypeId, long installmentId, string remitDate, double remitAmount, double DueAmount, double remitConcesstionAmount,int BBPS , string BBPSGateway)
         {
             DataTable dttable = new DataTable();
-            DataTable dtTable = new DataTable();
+            DataTable dtFeesCollection = new DataTable();
 
             string groupTypeCH = null;
-            double caution = 0;
+            double feesAmount = 0;
             double discount = 0;
             double discountprec = 0;
             double dis = 0;
-            double refundAmount = 0;
+            double fine = 0;
 
             dttable = clsGeneral.getDataTable(getFeesToCollect(courseId, admTypeId, admNo, installmentId, remitDate), conSchool);
             dttable.DefaultView.Sort = "installmentId";
@@ -550,25 +550,25 @@ namespace PLSReadSql.Class
             if (dttable.Rows.Count > 0)
             {
                 #region Datatable Creation
-                dtTable.Columns.Add("FeeSlNo", typeof(int));
-                dtTable.Columns.Add("FeeInstallmentId", typeof(int));
-                dtTable.Columns.Add("FeeFeesId", typeof(int));
+                dtFeesCollection.Columns.Add("FeeSlNo", typeof(int));
+                dtFeesCollection.Columns.Add("FeeInstallmentId", typeof(int));
+                dtFeesCollection.Columns.Add("FeeFeesId", typeof(int));
                
-                dtTable.Columns.Add("ConcessionAmount", typeof(double));
-                dtTable.Columns.Add("ConcessionPer", typeof(double));
-                dtTable.Columns.Add("AddConcessionAmt", typeof(double));
-                dtTable.Columns.Add("DueAmt", typeof(double));
-                dtTable.Columns.Add("FeesAmount", typeof(double));
+                dtFeesCollection.Columns.Add("ConcessionAmount", typeof(double));
+                dtFeesCollection.Columns.Add("ConcessionPer", typeof(double));
+                dtFeesCollection.Columns.Add("AddConcessionAmt", typeof(double));
+                dtFeesCollection.Columns.Add("DueAmt", typeof(double));
+                dtFeesCollection.Columns.Add("FeesAmount", typeof(double));
 
 
-                dtTable.Columns.Add("FeeGrpId", typeof(int));
-                dtTable.Columns.Add("FeeGrpType", typeof(string));
-                dtTable.Columns.Add("FeePrefix", typeof(string));
-                dtTable.Columns.Add("FeeStartNo", typeof(long));
-                dtTable.Columns.Add("FeeNarration", typeof(string));
+                dtFeesCollection.Columns.Add("FeeGrpId", typeof(int));
+                dtFeesCollection.Columns.Add("FeeGrpType", typeof(string));
+                dtFeesCollection.Columns.Add("FeePrefix", typeof(string));
+                dtFeesCollection.Columns.Add("FeeStartNo", typeof(long));
+                dtFeesCollection.Columns.Add("FeeNarration", typeof(string));
 
-                dtTable.Columns.Add("FeeBillNo", typeof(string));
-                dtTable.Columns.Add("FeeBillNoSeries", typeof(string));
+                dtFeesCollection.Columns.Add("FeeBillNo", typeof(string));
+                dtFeesCollection.Columns.Add("FeeBillNoSeries", typeof(string));
                 #endregion
 
 
@@ -588,17 +588,17 @@ namespace PLSReadSql.Class
                     {
                         groupTypeCH = dttable.Rows[i]["GroupType"].ToString();
                     }
-                    caution = 0;
+                    feesAmount = 0;
                     discount = 0;
                     discountprec = 0;
                     dis = 0;
-                    refundAmount = 0;
+                    fine = 0;
 
 
 
 
                     ///*******************new CONCESSION CALC**************
-                    caution = Convert.ToDouble(dttable.Rows[i]["Amount"]);
+                    feesAmount = Convert.ToDouble(dttable.Rows[i]["Amount"]);
                     if (clsGeneral.getParams("CONCESSION_SETTINGS", conReg) == "TRUE")
                     {
                         if (object.Equals("", dttable.Rows[i]["ExpiryDate"]))
@@ -609,7 +609,7 @@ namespace PLSReadSql.Class
                             {
                                 discountprec = Convert.ToDouble(dttable.Rows[i]["Concessionper"]);
                                 discount = Convert.ToDouble(dttable.Rows[i]["Amount"]) * discountprec / 100;
-                                caution -= discount;
+                                feesAmount -= discount;
 
                                 if (remitConcesstionAmount > discount)
                                 {
@@ -627,7 +627,7 @@ namespace PLSReadSql.Class
                                 {
                                     discountprec = Convert.ToDouble(dttable.Rows[i]["Concessionper"]);
                                     discount = Convert.ToDouble(dttable.Rows[i]["Amount"]) * discountprec / 100;
-                                    caution -= discount;
+                                    feesAmount -= discount;
                                     if (remitConcesstionAmount > discount)
                                     {
                                         dis = remitConcesstionAmount - discount;
@@ -639,7 +639,7 @@ namespace PLSReadSql.Class
                             {
                                 dis = Math.Abs(Convert.ToDouble(dttable.Rows[i]["ConcessionAmount"]));
                                 discount = discount + dis;
-                                caution -= dis;
+                                feesAmount -= dis;
                             }
                         }
                     }
@@ -647,28 +647,28 @@ namespace PLSReadSql.Class
                     {
                         dis = Math.Abs(Convert.ToDouble(dttable.Rows[i]["ConcessionAmount"]));
                         discount = discount + dis;
-                        caution -= dis;
+                        feesAmount -= dis;
                     }
 
 
 
                     //*******************
 
-                    if (remitAmount > caution)
+                    if (remitAmount > feesAmount)
                     {
-                        dtTable.Rows.Add(i + 1, Convert.ToInt16(dttable.Rows[i]["InstallmentId"]), Convert.ToInt16(dttable.Rows[i]["FeesId"]), discount, discountprec, dis,
-                        Convert.ToDouble(dttable.Rows[i]["Amount"]), caution, Convert.ToInt16(dttable.Rows[i]["GroupId"]), groupTypeCH,
+                        dtFeesCollection.Rows.Add(i + 1, Convert.ToInt16(dttable.Rows[i]["InstallmentId"]), Convert.ToInt16(dttable.Rows[i]["FeesId"]), discount, discountprec, dis,
+                        Convert.ToDouble(dttable.Rows[i]["Amount"]), feesAmount, Convert.ToInt16(dttable.Rows[i]["GroupId"]), groupTypeCH,
                         dttable.Rows[i]["BillNoPrefix"].ToString(), Convert.ToInt32(dttable.Rows[i]["StartingBillNo"]), dttable.Rows[i]["Narration"].ToString());
 
-                        remitAmount -= caution;
+                        remitAmount -= feesAmount;
                     }
                     else
                     {
-                        dtTable.Rows.Add(i + 1, Convert.ToInt16(dttable.Rows[i]["InstallmentId"]), Convert.ToInt16(dttable.Rows[i]["FeesId"]), discount, discountprec, dis,
+                        dtFeesCollection.Rows.Add(i + 1, Convert.ToInt16(dttable.Rows[i]["InstallmentId"]), Convert.ToInt16(dttable.Rows[i]["FeesId"]), discount, discountprec, dis,
                         Convert.ToDouble(dttable.Rows[i]["Amount"]), Math.Abs(remitAmount), Convert.ToInt16(dttable.Rows[i]["GroupId"]), groupTypeCH,
                         dttable.Rows[i]["BillNoPrefix"].ToString(), Convert.ToInt32(dttable.Rows[i]["StartingBillNo"]), dttable.Rows[i]["Narration"].ToString());
 
-                        remitAmount -= caution;
+                        remitAmount -= feesAmount;
                         break;
 
                     }
@@ -676,45 +676,45 @@ namespace PLSReadSql.Class
 
                 }
 
-                dtTable.DefaultView.Sort = "FeeGrpId";
-                dtTable = dtTable.DefaultView.ToTable();
+                dtFeesCollection.DefaultView.Sort = "FeeGrpId";
+                dtFeesCollection = dtFeesCollection.DefaultView.ToTable();
 
-                setNextBillNo(dtTable);
+                setNextBillNo(dtFeesCollection);
 
                 if (remitAmount > 0)
                 {
-                    refundAmount = remitAmount;
+                    fine = remitAmount;
                 }
 
-                saveFeesCollection(admNo, remitDate, refundAmount, dtTable, BBPS, BBPSGateway);
+                saveFeesCollection(admNo, remitDate, fine, dtFeesCollection, BBPS, BBPSGateway);
             }
         }
         public static void fillOnlineFeesCollectionPartial(long admNo, long courseId, long admTypeId, string remitDate, double remitAmount, int PartialPaymentId)
         {
             DataTable dttable = new DataTable();
-            DataTable dtTable = new DataTable();
+            DataTable dtFeesCollection = new DataTable();
 
             double Fine = 0;
             string groupTypeCH = null;
-            double dtnotval = 0;
-            int Notmt = 0;
+            double fineTotal = 0;
+            int instID = 0;
 
             dttable = clsGeneral.getDataTable(getFeesToCollectPartial(courseId, admTypeId, admNo), conSchool);
 
             if (dttable.Rows.Count > 0)
             {
                 #region Datatable Creation
-                dtTable.Columns.Add("FeeSlNo", typeof(int));
-                dtTable.Columns.Add("FeeInstallmentId", typeof(int));
-                dtTable.Columns.Add("FeeFeesId", typeof(int));
-                dtTable.Columns.Add("FeesAmount", typeof(double));
-                dtTable.Columns.Add("FeeGrpId", typeof(int));
-                dtTable.Columns.Add("FeeGrpType", typeof(string));
-                dtTable.Columns.Add("FeePrefix", typeof(string));
-                dtTable.Columns.Add("FeeStartNo", typeof(long));
-                dtTable.Columns.Add("FeeNarration", typeof(string));
-                dtTable.Columns.Add("FeeBillNo", typeof(string));
-                dtTable.Columns.Add("FeeBillNoSeries", typeof(string));
+                dtFeesCollection.Columns.Add("FeeSlNo", typeof(int));
+                dtFeesCollection.Columns.Add("FeeInstallmentId", typeof(int));
+                dtFeesCollection.Columns.Add("FeeFeesId", typeof(int));
+                dtFeesCollection.Columns.Add("FeesAmount", typeof(double));
+                dtFeesCollection.Columns.Add("FeeGrpId", typeof(int));
+                dtFeesCollection.Columns.Add("FeeGrpType", typeof(string));
+                dtFeesCollection.Columns.Add("FeePrefix", typeof(string));
+                dtFeesCollection.Columns.Add("FeeStartNo", typeof(long));
+                dtFeesCollection.Columns.Add("FeeNarration", typeof(string));
+                dtFeesCollection.Columns.Add("FeeBillNo", typeof(string));
+                dtFeesCollection.Columns.Add("FeeBillNoSeries", typeof(string));
                 #endregion
 
                 for (int i = 0; i <= dttable.Rows.Count - 1; i++)
@@ -738,32 +738,32 @@ namespace PLSReadSql.Class
                     }
 
                     Fine = getFineSync(Convert.ToInt16(dttable.Rows[i]["InstallmentId"]), courseId, remitDate);
-                    if (Fine > 0 && Notmt != Convert.ToInt16(dttable.Rows[i]["InstallmentId"]))
+                    if (Fine > 0 && instID != Convert.ToInt16(dttable.Rows[i]["InstallmentId"]))
                     {
                         remitAmount -= Fine;
-                        Notmt = Convert.ToInt16(dttable.Rows[i]["InstallmentId"]);
-                        dtnotval += Fine;
+                        instID = Convert.ToInt16(dttable.Rows[i]["InstallmentId"]);
+                        fineTotal += Fine;
                     }
 
                     if (remitAmount >= Convert.ToDouble(dttable.Rows[i]["Amount"]))
                     {
-                        dtTable.Rows.Add(i + 1, Convert.ToInt16(dttable.Rows[i]["InstallmentId"]), Convert.ToInt16(dttable.Rows[i]["FeesId"]), Convert.ToDouble(dttable.Rows[i]["Amount"]), Convert.ToInt16(dttable.Rows[i]["GroupId"]), groupTypeCH, dttable.Rows[i]["BillNoPrefix"].ToString(), Convert.ToInt32(dttable.Rows[i]["StartingBillNo"]), dttable.Rows[i]["Narration"].ToString());
+                        dtFeesCollection.Rows.Add(i + 1, Convert.ToInt16(dttable.Rows[i]["InstallmentId"]), Convert.ToInt16(dttable.Rows[i]["FeesId"]), Convert.ToDouble(dttable.Rows[i]["Amount"]), Convert.ToInt16(dttable.Rows[i]["GroupId"]), groupTypeCH, dttable.Rows[i]["BillNoPrefix"].ToString(), Convert.ToInt32(dttable.Rows[i]["StartingBillNo"]), dttable.Rows[i]["Narration"].ToString());
                         remitAmount -= Convert.ToDouble(dttable.Rows[i]["Amount"]);
                     }
                     else
                     {
-                        dtTable.Rows.Add(i + 1, Convert.ToInt16(dttable.Rows[i]["InstallmentId"]), Convert.ToInt16(dttable.Rows[i]["FeesId"]), remitAmount, Convert.ToInt16(dttable.Rows[i]["GroupId"]), groupTypeCH, dttable.Rows[i]["BillNoPrefix"].ToString(), Convert.ToInt32(dttable.Rows[i]["StartingBillNo"]), dttable.Rows[i]["Narration"].ToString());
+                        dtFeesCollection.Rows.Add(i + 1, Convert.ToInt16(dttable.Rows[i]["InstallmentId"]), Convert.ToInt16(dttable.Rows[i]["FeesId"]), remitAmount, Convert.ToInt16(dttable.Rows[i]["GroupId"]), groupTypeCH, dttable.Rows[i]["BillNoPrefix"].ToString(), Convert.ToInt32(dttable.Rows[i]["StartingBillNo"]), dttable.Rows[i]["Narration"].ToString());
                         break;
 
                     }
 
                 }
 
-                dtTable.DefaultView.Sort = "FeeGrpId";
-                dtTable = dtTable.DefaultView.ToTable();
+                dtFeesCollection.DefaultView.Sort = "FeeGrpId";
+                dtFeesCollection = dtFeesCollection.DefaultView.ToTable();
 
-                setNextBillNo(dtTable);
-                saveFeesCollectionPartial(admNo, remitDate, dtnotval, dtTable, PartialPaymentId);
+                setNextBillNo(dtFeesCollection);
+                saveFeesCollectionPartial(admNo, remitDate, fineTotal, dtFeesCollection, PartialPaymentId);
 
                
             }
@@ -1709,7 +1709,7 @@ namespace PLSReadSql.Class
         {
             long busStopId;
             double Fine = 0;
-            double dtnotval = 0;
+            double fineTotal = 0;
 
             busStopId = getBusStopId(adminNo);
             DataTable dttable = new DataTable();
@@ -1740,7 +1740,7 @@ namespace PLSReadSql.Class
                     {
                         Fine = Math.Min(Fine, remitAmount);
                         remitAmount -= Fine;
-                        dtnotval += Fine;
+                        fineTotal += Fine;
                     }
 
                     if (remitAmount >= due)
@@ -1760,7 +1760,7 @@ namespace PLSReadSql.Class
                 }
                 DTBusTable.DefaultView.Sort = "BusMonthOrder";
                 DTBusTable = DTBusTable.DefaultView.ToTable();
-                saveBusFeesCollection(adminNo, remitDate, dtnotval, DTBusTable, PartialPaymentId);
+                saveBusFeesCollection(adminNo, remitDate, fineTotal, DTBusTable, PartialPaymentId);
             }
         }
 
