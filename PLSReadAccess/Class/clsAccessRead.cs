@@ -1826,7 +1826,6 @@ namespace PLSReadAccess.Class
                             if (dtStudents.Rows[j]["Due"] == DBNull.Value)
                             {
                                 dueAmt = 0;
-                                dueAmt.ToString("F2");
                             }
                             else
                             {
@@ -1969,7 +1968,6 @@ namespace PLSReadAccess.Class
                                 if (dtBusFees.Rows[j]["Paid"] == DBNull.Value)
                                 {
                                     paid = 0;
-                                    paid.ToString("F2");
                                 }
                                 else
                                 {
@@ -1978,7 +1976,6 @@ namespace PLSReadAccess.Class
                                 if (dtBusFees.Rows[j]["Amount"] == DBNull.Value)
                                 {
                                     amt = 0;
-                                    amt.ToString("F2");
                                 }
                                 else
                                 {

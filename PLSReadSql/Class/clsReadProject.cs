@@ -2042,7 +2042,6 @@ namespace PLSReadSql.Class
                             if (Convert.ToDouble(dtNotAdvFees.Rows[irow2]["Due"]) == 0)
                             {
                                 installmentDue = 0;
-                                installmentDue.ToString("F2");
                             }
                             else
                             {
@@ -2349,7 +2348,6 @@ namespace PLSReadSql.Class
                             if (dtNotAdvFees.Rows[irow2]["Due"] == DBNull.Value)
                             {
                                 installmentDue = 0;
-                                installmentDue.ToString("F2");
                             }
                             else
                             {
@@ -2617,7 +2615,6 @@ namespace PLSReadSql.Class
                                     if (dtNotAdvFees.Rows[irow2]["Paid"] == DBNull.Value)
                                     {
                                         installmentpaid = 0;
-                                        installmentpaid.ToString("F2");
                                     }
 
                                     else
@@ -2628,7 +2625,6 @@ namespace PLSReadSql.Class
                                     if (dtNotAdvFees.Rows[irow2]["Amount"] == DBNull.Value)
                                     {
                                         installmentamt = 0;
-                                        installmentamt.ToString("F2");
                                     }
 
                                     else
@@ -2887,7 +2883,6 @@ namespace PLSReadSql.Class
                                            if (dtNotAdvFees.Rows[irow2]["Paid"] == DBNull.Value)
                                            {
                                                installmentpaid = 0;
-                                               installmentpaid.ToString("F2");
                                            }
 
                                            else
@@ -2898,7 +2893,6 @@ namespace PLSReadSql.Class
                                            if (dtNotAdvFees.Rows[irow2]["Amount"] == DBNull.Value)
                                            {
                                                installmentamt = 0;
-                                               installmentamt.ToString("F2");
                                            }
 
                                            else
