@@ -556,7 +556,7 @@ namespace PLSReadAccess.Class
         /// </summary>
         public static void fillOnlineFeesCollection(long admNo, long courseId, long admTypeId, long installmentId, string remitDate, double remitAmount, int BBPS,string BBPSGateway)
         {
-            string strAv;
+            string strGrpType;
             double fine = 0;
             DataTable dtFees = new DataTable();
             dtFees = clsGeneral.getAccessDataTable(getFeesToCollect(courseId, admTypeId, admNo, installmentId), conSchool);
@@ -589,23 +589,23 @@ namespace PLSReadAccess.Class
                     }
                     if (dtFees.Rows[i]["GroupType"].ToString() == gCnstCautionDepositGroup)
                     {
-                        strAv = gCnstNormalGroup;
+                        strGrpType = gCnstNormalGroup;
                     }
                     else
                     {
-                        strAv = dtFees.Rows[i]["GroupType"].ToString();
+                        strGrpType = dtFees.Rows[i]["GroupType"].ToString();
                     }
 
                     if (remitAmount > Convert.ToDouble(dtFees.Rows[i]["Amount"]))
                     {
-                        dtFeesCollection.Rows.Add(i + 1, Convert.ToInt16(dtFees.Rows[i]["InstallmentId"]), Convert.ToInt16(dtFees.Rows[i]["FeesId"]), Convert.ToDouble(dtFees.Rows[i]["Amount"]), Convert.ToInt16(dtFees.Rows[i]["GroupId"]), strAv, dtFees.Rows[i]["BillNoPrefix"].ToString(), dtFees.Rows[i]["StartingBillNo"], dtFees.Rows[i]["Narration"].ToString());
+                        dtFeesCollection.Rows.Add(i + 1, Convert.ToInt16(dtFees.Rows[i]["InstallmentId"]), Convert.ToInt16(dtFees.Rows[i]["FeesId"]), Convert.ToDouble(dtFees.Rows[i]["Amount"]), Convert.ToInt16(dtFees.Rows[i]["GroupId"]), strGrpType, dtFees.Rows[i]["BillNoPrefix"].ToString(), dtFees.Rows[i]["StartingBillNo"], dtFees.Rows[i]["Narration"].ToString());
 
                         remitAmount = remitAmount - Convert.ToDouble(dtFees.Rows[i]["Amount"]);
 
                     }
                     else
                     {
-                        dtFeesCollection.Rows.Add(i + 1, Convert.ToInt16(dtFees.Rows[i]["InstallmentId"]), Convert.ToInt16(dtFees.Rows[i]["FeesId"]), Math.Abs(Convert.ToDouble(dtFees.Rows[i]["Amount"])), Convert.ToInt16(dtFees.Rows[i]["GroupId"]), strAv, dtFees.Rows[i]["BillNoPrefix"].ToString(), dtFees.Rows[i]["StartingBillNo"], dtFees.Rows[i]["Narration"].ToString());
+                        dtFeesCollection.Rows.Add(i + 1, Convert.ToInt16(dtFees.Rows[i]["InstallmentId"]), Convert.ToInt16(dtFees.Rows[i]["FeesId"]), Math.Abs(Convert.ToDouble(dtFees.Rows[i]["Amount"])), Convert.ToInt16(dtFees.Rows[i]["GroupId"]), strGrpType, dtFees.Rows[i]["BillNoPrefix"].ToString(), dtFees.Rows[i]["StartingBillNo"], dtFees.Rows[i]["Narration"].ToString());
 
                         remitAmount = remitAmount - Convert.ToDouble(dtFees.Rows[i]["Amount"]);
                         break;
@@ -630,7 +630,7 @@ namespace PLSReadAccess.Class
         /// </summary>
         public static void fillOnlineFeesCollectionPartial(long admNo, long courseId, long admTypeId, string remitDate, double remitAmount, int PartialPaymentId)
         {
-            string strAv;
+            string strGrpType;
             double fine = 0;
             double fineTotal = 0;
             DataTable dtFees = new DataTable();
@@ -661,11 +661,11 @@ namespace PLSReadAccess.Class
                     }
                     if (dtFees.Rows[i]["GroupType"].ToString() == gCnstCautionDepositGroup)
                     {
-                        strAv = gCnstNormalGroup;
+                        strGrpType = gCnstNormalGroup;
                     }
                     else
                     {
-                        strAv = dtFees.Rows[i]["GroupType"].ToString();
+                        strGrpType = dtFees.Rows[i]["GroupType"].ToString();
                     }
 
                     fine = getFineSync(Convert.ToInt16(dtFees.Rows[i]["InstallmentId"]), courseId, remitDate);
@@ -678,12 +678,12 @@ namespace PLSReadAccess.Class
 
                     if (remitAmount >= Convert.ToDouble(dtFees.Rows[i]["Amount"]))
                     {
-                        dtFeesCollection.Rows.Add(i + 1, Convert.ToInt16(dtFees.Rows[i]["InstallmentId"]), Convert.ToInt16(dtFees.Rows[i]["FeesId"]), Convert.ToDouble(dtFees.Rows[i]["Amount"]), Convert.ToInt16(dtFees.Rows[i]["GroupId"]), strAv, dtFees.Rows[i]["BillNoPrefix"].ToString(), Convert.ToInt32(dtFees.Rows[i]["StartingBillNo"]), dtFees.Rows[i]["Narration"].ToString());
+                        dtFeesCollection.Rows.Add(i + 1, Convert.ToInt16(dtFees.Rows[i]["InstallmentId"]), Convert.ToInt16(dtFees.Rows[i]["FeesId"]), Convert.ToDouble(dtFees.Rows[i]["Amount"]), Convert.ToInt16(dtFees.Rows[i]["GroupId"]), strGrpType, dtFees.Rows[i]["BillNoPrefix"].ToString(), Convert.ToInt32(dtFees.Rows[i]["StartingBillNo"]), dtFees.Rows[i]["Narration"].ToString());
                         remitAmount = remitAmount - Convert.ToDouble(dtFees.Rows[i]["Amount"]);
                     }
                     else
                     {
-                        dtFeesCollection.Rows.Add(i + 1, Convert.ToInt16(dtFees.Rows[i]["InstallmentId"]), Convert.ToInt16(dtFees.Rows[i]["FeesId"]), remitAmount, Convert.ToInt16(dtFees.Rows[i]["GroupId"]), strAv, dtFees.Rows[i]["BillNoPrefix"].ToString(), Convert.ToInt32(dtFees.Rows[i]["StartingBillNo"]), dtFees.Rows[i]["Narration"].ToString());
+                        dtFeesCollection.Rows.Add(i + 1, Convert.ToInt16(dtFees.Rows[i]["InstallmentId"]), Convert.ToInt16(dtFees.Rows[i]["FeesId"]), remitAmount, Convert.ToInt16(dtFees.Rows[i]["GroupId"]), strGrpType, dtFees.Rows[i]["BillNoPrefix"].ToString(), Convert.ToInt32(dtFees.Rows[i]["StartingBillNo"]), dtFees.Rows[i]["Narration"].ToString());
                         break;
                     }
 
@@ -1787,8 +1787,8 @@ namespace PLSReadAccess.Class
             }
             else
             {
-                var types = Directory.GetFiles("C:\\SCPRN\\TOWEB\\");
-                foreach (var file in types)
+                var oldFiles = Directory.GetFiles("C:\\SCPRN\\TOWEB\\");
+                foreach (var file in oldFiles)
                 {
                     File.Delete(file);
                 }
@@ -1925,8 +1925,8 @@ namespace PLSReadAccess.Class
             }
             else
             {
-                var types = Directory.GetFiles("C:\\SCPRN\\TOWEB\\");
-                foreach (var file in types)
+                var oldFiles = Directory.GetFiles("C:\\SCPRN\\TOWEB\\");
+                foreach (var file in oldFiles)
                 {
                     File.Delete(file);
                 }
