@@ -35,7 +35,7 @@ namespace PLSMain
             {
                 // Every log line in this class goes to the same file that clsProject.filePath
                 // names; the directory has to exist, or AppendAllText throws.
-                clsProject.AppendLine(@"C:\LORRATRA\ParentLoginSync\PLSMainlog.txt", "Main Service Starting...");
+                clsProject.AppendLine(clsProject.filePath, "Main Service Starting...");
 
                 timer = new System.Timers.Timer();
                 // Ticks every 60 seconds, so a sync time written to the minute gets at least one
@@ -49,7 +49,7 @@ namespace PLSMain
             {
                 // Errors during startup are only logged, so the service still reports as started
                 // even if the timer was never created.
-                clsProject.AppendLine(@"C:\LORRATRA\ParentLoginSync\PLSMainlog.txt", "Parent Login Main Service Error: " + ex.Message);
+                clsProject.AppendLine(clsProject.filePath, "Parent Login Main Service Error: " + ex.Message);
             }
         }
 
@@ -62,10 +62,10 @@ namespace PLSMain
             try
             {
                 clsGeneral.GetRegistry();
-                clsProject.AppendLine(@"C:\LORRATRA\ParentLoginSync\PLSMainlog.txt", "Registry Accessed...");
+                clsProject.AppendLine(clsProject.filePath, "Registry Accessed...");
 
                 clsConnection.initConnection();
-                clsProject.AppendLine(@"C:\LORRATRA\ParentLoginSync\PLSMainlog.txt", "Databse connection established....");
+                clsProject.AppendLine(clsProject.filePath, "Databse connection established....");
 
                 // "A" selects the OleDb (Access) path; any other value, including one that was
                 // never set, selects SQL Server.
@@ -81,7 +81,7 @@ namespace PLSMain
             catch (Exception ex)
             {
                 // One failed tick is only logged, and the next tick retries from the start.
-                clsProject.AppendLine(@"C:\LORRATRA\ParentLoginSync\PLSMainlog.txt", "Parent Login Main Service Error: " + ex.Message);
+                clsProject.AppendLine(clsProject.filePath, "Parent Login Main Service Error: " + ex.Message);
             }
         }
 
@@ -114,7 +114,7 @@ namespace PLSMain
                     oService.Stop();
                 }
             }
-            clsProject.AppendLine(@"C:\LORRATRA\ParentLoginSync\PLSMainlog.txt", "Parent Login Main Service stopped....");
+            clsProject.AppendLine(clsProject.filePath, "Parent Login Main Service stopped....");
         }
 
         public void connectAccessReadService()
@@ -134,7 +134,7 @@ namespace PLSMain
                 s = oService.Status.ToString();
                 if (s == "Running")
                 {
-                    clsProject.AppendLine(@"C:\LORRATRA\ParentLoginSync\PLSMainlog.txt", "Attempting to Stop!");
+                    clsProject.AppendLine(clsProject.filePath, "Attempting to Stop!");
                     oService.Stop();
                     // Waits at most 30 seconds, looking four times a second, for the reader
                     // service to reach Stopped.
@@ -147,14 +147,14 @@ namespace PLSMain
                     }
 
                     if (s == "Stopped")
-                        clsProject.AppendLine(@"C:\LORRATRA\ParentLoginSync\PLSMainlog.txt", "Service Stopped!!");
+                        clsProject.AppendLine(clsProject.filePath, "Service Stopped!!");
                 }
 
                 // Also true once the stop loop above sees Stopped, so a running service gets a restart,
                 // not just a stop.
                 if (s == "Stopped")
                 {
-                    clsProject.AppendLine(@"C:\LORRATRA\ParentLoginSync\PLSMainlog.txt", "Attempting to Start!");
+                    clsProject.AppendLine(clsProject.filePath, "Attempting to Start!");
 
                     oService.Start();
                     string previousStatus = "";
@@ -165,7 +165,7 @@ namespace PLSMain
                     {
                         if (s != previousStatus)
                         {
-                            clsProject.AppendLine(@"C:\LORRATRA\ParentLoginSync\PLSMainlog.txt", "Status: " + s);
+                            clsProject.AppendLine(clsProject.filePath, "Status: " + s);
                         }
                         previousStatus = s;
                         System.Threading.Thread.Sleep(250);
@@ -174,7 +174,7 @@ namespace PLSMain
                     }
 
                     if (s == "Running")
-                        clsProject.AppendLine(@"C:\LORRATRA\ParentLoginSync\PLSMainlog.txt", "Service Started!!");
+                        clsProject.AppendLine(clsProject.filePath, "Service Started!!");
                 }
                 oService.Close();
             }
@@ -195,7 +195,7 @@ namespace PLSMain
                 s = oService.Status.ToString();
                 if (s == "Running")
                 {
-                    clsProject.AppendLine(@"C:\LORRATRA\ParentLoginSync\PLSMainlog.txt", "Attempting to Stop!");
+                    clsProject.AppendLine(clsProject.filePath, "Attempting to Stop!");
                     oService.Stop();
                     // Waits at most 30 seconds for the reader service to report Stopped.
                     DateTime stopDeadline = DateTime.Now.AddSeconds(30);
@@ -207,12 +207,12 @@ namespace PLSMain
                     }
 
                     if (s == "Stopped")
-                        clsProject.AppendLine(@"C:\LORRATRA\ParentLoginSync\PLSMainlog.txt", "Service Stopped!!");
+                        clsProject.AppendLine(clsProject.filePath, "Service Stopped!!");
                 }
 
                 if (s == "Stopped")
                 {
-                    clsProject.AppendLine(@"C:\LORRATRA\ParentLoginSync\PLSMainlog.txt", "Attempting to Start!");
+                    clsProject.AppendLine(clsProject.filePath, "Attempting to Start!");
 
                     oService.Start();
                     string previousStatus = "";
@@ -223,7 +223,7 @@ namespace PLSMain
                     {
                         if (s != previousStatus)
                         {
-                            clsProject.AppendLine(@"C:\LORRATRA\ParentLoginSync\PLSMainlog.txt", "Status: " + s);
+                            clsProject.AppendLine(clsProject.filePath, "Status: " + s);
                         }
                         previousStatus = s;
                         System.Threading.Thread.Sleep(250);
@@ -232,7 +232,7 @@ namespace PLSMain
                     }
 
                     if (s == "Running")
-                        clsProject.AppendLine(@"C:\LORRATRA\ParentLoginSync\PLSMainlog.txt", "Service Started!!");
+                        clsProject.AppendLine(clsProject.filePath, "Service Started!!");
                 }
                 oService.Close();
             }

@@ -23,15 +23,15 @@ namespace PLSReadSql
                 // Settings must load before the connection is made, and the connection before any
                 // query.
                 clsGeneral.GetRegistry();
-                clsReadProject.AppendLine("C:\\LORRATRA\\ParentLoginSync\\PLSReadlog.txt", "Registry Accessed");
+                clsReadProject.AppendLine(clsReadProject.filePath, "Registry Accessed");
                 clsConnection.initConnection();
-                clsReadProject.AppendLine("C:\\LORRATRA\\ParentLoginSync\\PLSReadlog.txt", "Connection made with RegisterLog");
+                clsReadProject.AppendLine(clsReadProject.filePath, "Connection made with RegisterLog");
                 // Only the exact string "Y" enables a step; any other value skips it.
                 if (clsReadProject.getSQLAutoSync() == "Y")
                 {
-                    clsReadProject.AppendLine("C:\\LORRATRA\\ParentLoginSync\\PLSReadlog.txt", "Fees Collection Sync Started......");
+                    clsReadProject.AppendLine(clsReadProject.filePath, "Fees Collection Sync Started......");
                     clsReadProject.getOnlineCollection();
-                    clsReadProject.AppendLine("C:\\LORRATRA\\ParentLoginSync\\PLSReadlog.txt", "Fees Collection Sync Finished......");
+                    clsReadProject.AppendLine(clsReadProject.filePath, "Fees Collection Sync Finished......");
                 }
                 if (clsReadProject.getSQLAutoUpload() == "Y")
                 {
@@ -44,31 +44,31 @@ namespace PLSReadSql
                         // uploaded.
                         if ((Convert.ToDateTime(clsReadProject.getSQLServerTime()) >= Convert.ToDateTime(clsReadProject.getSQLFirstSyncTime())) && (Convert.ToDateTime(clsReadProject.getSQLServerTime()) < Convert.ToDateTime(clsReadProject.getSQLSecondSyncTime())))
                         {
-                            clsReadProject.AppendLine("C:\\LORRATRA\\ParentLoginSync\\PLSReadlog.txt", "Fees Collection uploading Started......");
+                            clsReadProject.AppendLine(clsReadProject.filePath, "Fees Collection uploading Started......");
                             clsReadProject.uploadFees();
-                            clsReadProject.AppendLine("C:\\LORRATRA\\ParentLoginSync\\PLSReadlog.txt", "Fees Collection uploading Finished......");
+                            clsReadProject.AppendLine(clsReadProject.filePath, "Fees Collection uploading Finished......");
                         }
                     }
                     else
                     {
                         if (Convert.ToDateTime(clsReadProject.getSQLServerTime()) >= Convert.ToDateTime(clsReadProject.getSQLFirstSyncTime()))
                         {
-                            clsReadProject.AppendLine("C:\\LORRATRA\\ParentLoginSync\\PLSReadlog.txt", "Fees Collection uploading Started......");
+                            clsReadProject.AppendLine(clsReadProject.filePath, "Fees Collection uploading Started......");
                             clsReadProject.uploadFees();
-                            clsReadProject.AppendLine("C:\\LORRATRA\\ParentLoginSync\\PLSReadlog.txt", "Fees Collection uploading Finished......");
+                            clsReadProject.AppendLine(clsReadProject.filePath, "Fees Collection uploading Finished......");
                         }
                     }
                 }
             }
             catch (Exception ex)
             {
-                clsReadProject.AppendLine("C:\\LORRATRA\\ParentLoginSync\\PLSReadlog.txt", "Parent Login Read Service Error: " + ex.Message);
+                clsReadProject.AppendLine(clsReadProject.filePath, "Parent Login Read Service Error: " + ex.Message);
             }
         }
 
         protected override void OnStop()
         {
-            clsReadProject.AppendLine("C:\\LORRATRA\\ParentLoginSync\\PLSReadlog.txt", "Parent Login Read Service stopped....");
+            clsReadProject.AppendLine(clsReadProject.filePath, "Parent Login Read Service stopped....");
         }
 
         /// <summary>

@@ -8,8 +8,7 @@ namespace PLSMain.Class
     class clsProject
     {
         /// <summary>
-        /// Same path as the literal the service methods pass to AppendLine; if the log path
-        /// changes, every one of those literals has to change with it.
+        /// The log that every line of the service goes to.
         /// </summary>
         public const string filePath = @"C:\LORRATRA\ParentLoginSync\PLSMainlog.txt";
 
