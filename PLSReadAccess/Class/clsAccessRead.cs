@@ -1357,7 +1357,7 @@ namespace PLSReadAccess.Class
             }
             if (mycommand.ExecuteScalar() == DBNull.Value)
             {
-                return Convert.ToInt32(1);
+                return 1;
             }
             else
             {
