@@ -785,7 +785,7 @@ namespace PLSReadAccess.Class
             serLastno = 0;
             if (isPaymentGatewaySepSeries)
             {
-                serLastno = getBillNoSeries(-1, gCnstNormalGroup, 1, clsGeneral.GENERAL, Strings.Left(gPaymentModePaymentGateway, 1));
+                serLastno = getBillNoSeries(-1, gCnstNormalGroup, 1, clsGeneral.GENERAL, gPaymentModePaymentgatewayShort);
             }
             else
             {
